@@ -1,0 +1,389 @@
+using RalraDor.Network.CommonLibrary;
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Threading;
+
+namespace RalraDor.Metaverse.CommonLibrary
+{
+    public class PrefabFactoryDownloader
+    {
+        private class InThreadDownloadTask
+        {
+            public string AbsoluteUrl { get; set; }
+
+            public bool IsStarted { get; set; }
+
+            public bool IsFinished { get; set; }
+
+            public bool IsFinishedOnError { get; set; }
+
+            public PrefabFactoryCache.CachedFileMetaData CachedFileMetaDataMetaData { get; set; }
+
+            public bool NotModified { get; set; }
+
+            public byte[] ResponseBodyBytes { get; set; }
+
+            public DateTime ServerLastModified { get; set; }
+
+            public Action<bool, byte[], DateTime> Callback { get; set; }
+        }
+
+        private PrefabFactoryCache _cache = null;
+
+        private ConcurrentDictionary<string, InThreadDownloadTask> _downloadTasks;
+
+        private CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+
+        private int _threadSleepDelay = 250;
+
+        public PrefabFactoryDownloader(PrefabFactoryCache cache)
+        {
+            _cache = cache;
+            _downloadTasks = new ConcurrentDictionary<string, InThreadDownloadTask>();
+            Thread thread = new Thread(MainLoopThread);
+            thread.Start();
+        }
+
+        public void SetRushMode(bool isRush)
+        {
+            _threadSleepDelay = (isRush ? 25 : 500);
+        }
+
+        public void MainLoopThread()
+        {
+            while (!_cancellationTokenSource.IsCancellationRequested)
+            {
+                try
+                {
+                    Thread.Sleep(_threadSleepDelay);
+                    if (_downloadTasks.Count > 0)
+                    {
+                        InThreadDownloadTask firstTask = _downloadTasks.Values.First();
+                        if (!firstTask.IsStarted)
+                        {
+                            DownloadInThread(firstTask);
+                        }
+                    }
+                }
+                catch (WebException)
+                {
+                }
+                catch (Exception ex)
+                {
+                    if (!_cancellationTokenSource.IsCancellationRequested)
+                    {
+                        Logger.Warning("Background download thread catched an error but the thread was saved: {0}\n{1}", ex.Message, ex.StackTrace);
+                    }
+                }
+            }
+        }
+
+        public void Stop()
+        {
+            _cancellationTokenSource.Cancel();
+        }
+
+        public string SyncLoadResourceFromURL(string absoluteUrl)
+        {
+            byte[] array = SyncLoadResourceBytesFromURL(absoluteUrl);
+            return System.Text.Encoding.UTF8.GetString(array);
+        }
+
+        public void UpdateAsyncDownloadsStatus()
+        {
+            if (_downloadTasks.Count > 0)
+            {
+                InThreadDownloadTask firstTask = _downloadTasks.Values.First();
+                if (firstTask.IsStarted && firstTask.IsFinished)
+                {
+                    firstTask.Callback(firstTask.NotModified, firstTask.ResponseBodyBytes, firstTask.ServerLastModified);
+                    int num3 = 0;
+                    bool flag = false;
+                    while (!flag)
+                    {
+                        num3++;
+                        flag = _downloadTasks.TryRemove(firstTask.AbsoluteUrl, out _);
+                        if (!flag)
+                        {
+                            Thread.Sleep(25);
+                        }
+                        if (!flag && num3 == 5)
+                        {
+                            throw new Exception("Cannot remove a finished download task in the download thread");
+                        }
+                    }
+                }
+            }
+        }
+
+        public void AsyncLoadResourceBytesFromURL(string absoluteUrl, Action<byte[]> callback)
+        {
+            try
+            {
+                byte[] array = null;
+                if (_cache.IsDiskFileConsideredTransient(absoluteUrl))
+                {
+                    _cache.TryGetFileFromDiskCache(absoluteUrl, out array);
+                    callback(array);
+                }
+                else
+                {
+                    PrefabFactoryCache.CachedFileMetaData metaData = null;
+                    _cache.TryGetFileMetadataFromDiskCache(absoluteUrl, out metaData);
+                    EnqueueDownloadRequestInThread(absoluteUrl, metaData, delegate (bool notModified, byte[] responseBodyBytes, DateTime serverLastModifiedDate)
+                    {
+                        AsyncLoadResourceBytesFromURL_callback(absoluteUrl, notModified, serverLastModifiedDate, responseBodyBytes, callback);
+                    });
+                }
+            }
+            catch (Exception ex)
+            {
+                string message = string.Format("An exception was triggered while trying to download the file '{0}'... {1}\n{2}", absoluteUrl, ex.Message, ex.StackTrace);
+                Logger.Error(message);
+                throw;
+            }
+        }
+
+        private void AsyncLoadResourceBytesFromURL_callback(string absoluteUrl, bool notModified, DateTime serverLastModifiedDate, byte[] responseBodyBytes, Action<byte[]> callback)
+        {
+            if (!notModified)
+            {
+                if (responseBodyBytes != null)
+                {
+                    _cache.AddOrReplaceFileInDiskCache(absoluteUrl, responseBodyBytes, serverLastModifiedDate);
+                }
+                callback(responseBodyBytes);
+            }
+            else
+            {
+                _cache.TryGetFileFromDiskCache(absoluteUrl, out responseBodyBytes);
+                callback(responseBodyBytes);
+            }
+        }
+
+
+        private void EnqueueDownloadRequestInThread(string absoluteUrl, PrefabFactoryCache.CachedFileMetaData metaData, Action<bool, byte[], DateTime> callback)
+        {
+            if (_downloadTasks.Count > 0)
+            {
+                throw new Exception("The download thread supports only one download at a time but you are trying to enqueu a download request when the previous one is still running or was not retrieved by its requester");
+            }
+            InThreadDownloadTask inThreadDownloadTask = new InThreadDownloadTask
+            {
+                CachedFileMetaDataMetaData = metaData,
+                IsFinished = false,
+                IsStarted = false,
+                Callback = callback,
+                AbsoluteUrl = absoluteUrl
+            };
+            int num3 = 0;
+            bool flag2 = false;
+            while (!flag2)
+            {
+                num3++;
+                flag2 = _downloadTasks.TryAdd(absoluteUrl, inThreadDownloadTask);
+                if (!flag2)
+                {
+                    Thread.Sleep(25);
+                }
+                if (!flag2 && num3 == 5)
+                {
+                    throw new Exception("Cannot insert a download task in the download thread");
+                }
+            }
+        }
+
+        private void DownloadInThread(InThreadDownloadTask downloadTask)
+        {
+            downloadTask.IsStarted = true;
+            downloadTask.ResponseBodyBytes = null;
+            WebRequest webRequest = WebRequest.Create(downloadTask.AbsoluteUrl);
+            webRequest.Credentials = CredentialCache.DefaultCredentials;
+            if (downloadTask.CachedFileMetaDataMetaData != null)
+            {
+                DateTime lastModifiedUTCDate = downloadTask.CachedFileMetaDataMetaData.LastModifiedUTCDate;
+                if (downloadTask.AbsoluteUrl.ToLower().StartsWith("http://") || downloadTask.AbsoluteUrl.ToLower().StartsWith("https://"))
+                {
+                    HttpWebRequest httpWebRequest = webRequest as HttpWebRequest;
+                    httpWebRequest.IfModifiedSince = downloadTask.CachedFileMetaDataMetaData.LastModifiedUTCDate;
+                }
+            }
+            WebResponse webResponse = null;
+            downloadTask.NotModified = false;
+            downloadTask.ServerLastModified = DateTime.MinValue;
+            try
+            {
+                webResponse = webRequest.GetResponse();
+            }
+            catch (WebException exception)
+            {
+                bool flag = false;
+                if (exception.Status == WebExceptionStatus.NameResolutionFailure)
+                {
+                    Logger.Error("Cannot resolve the DNS while trying to download {0}, are you connected to the Internet or a local network ? We will try to load the cached version of the file if it exists.", downloadTask.AbsoluteUrl);
+                    flag = true;
+                    downloadTask.NotModified = true;
+                }
+                else if (exception.Status == WebExceptionStatus.Timeout)
+                {
+                    Logger.Error("Timeout while downloading {0}, are you connected to the Internet or a local network ? We will try to load the cached version of the file if it exists.", downloadTask.AbsoluteUrl);
+                    flag = true;
+                    downloadTask.NotModified = true;
+                }
+                else if (exception.Status == WebExceptionStatus.ConnectFailure)
+                {
+                    Logger.Error("Conneciton failure while downloading {0}, are you connected to the Internet or a local network ? We will try to load the cached version of the file if it exists.", downloadTask.AbsoluteUrl);
+                    flag = true;
+                    downloadTask.NotModified = true;
+                }
+                if (!flag)
+                {
+                    if (downloadTask.AbsoluteUrl.ToLower().StartsWith("http://") || downloadTask.AbsoluteUrl.ToLower().StartsWith("https://"))
+                    {
+                        if (exception.Response is HttpWebResponse errorResponse && errorResponse.StatusCode == HttpStatusCode.NotModified)
+                        {
+                            downloadTask.NotModified = true;
+                        }
+                        else
+                        {
+                            Logger.Warning("Cannot download file {0}. The error was: {1}\n{2}", downloadTask.AbsoluteUrl, exception.Message, exception.StackTrace);
+                            downloadTask.IsFinished = true;
+                            throw;
+                        }
+                    }
+                    else
+                    {
+                        Logger.Warning("Cannot read file {0}. The error was: {1}\n{2}", downloadTask.AbsoluteUrl, exception.Message, exception.StackTrace);
+                        downloadTask.IsFinished = true;
+                        throw;
+                    }
+                }
+            }
+            if (downloadTask.AbsoluteUrl.ToLower().StartsWith("http://") || downloadTask.AbsoluteUrl.ToLower().StartsWith("https://"))
+            {
+                if (!downloadTask.NotModified)
+                {
+                    if (((HttpWebResponse)webResponse).StatusCode != HttpStatusCode.OK)
+                    {
+                        downloadTask.IsFinished = true;
+                        Logger.Warning("Cannot download file '{0}'. The server reported the error : (Status:{1}) {2}", downloadTask.AbsoluteUrl, ((HttpWebResponse)webResponse).StatusCode.ToString(), ((HttpWebResponse)webResponse).StatusDescription);
+                    }
+                    downloadTask.ServerLastModified = ((HttpWebResponse)webResponse).LastModified;
+                }
+            }
+            if (!downloadTask.NotModified)
+            {
+                using (System.IO.Stream stream = webResponse.GetResponseStream())
+                {
+                    System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
+                    stream.CopyTo(memoryStream, 1048576);
+                    downloadTask.ResponseBodyBytes = memoryStream.ToArray();
+                }
+                webResponse.Close();
+            }
+            downloadTask.IsFinished = true;
+        }
+
+        public byte[] SyncLoadResourceBytesFromURL(string absoluteUrl)
+        {
+            try
+            {
+                byte[] array = null;
+                if (_cache.IsDiskFileConsideredTransient(absoluteUrl))
+                {
+                    _cache.TryGetFileFromDiskCache(absoluteUrl, out array);
+                    return array;
+                }
+                PrefabFactoryCache.CachedFileMetaData metaData = null;
+                _cache.TryGetFileMetadataFromDiskCache(absoluteUrl, out metaData);
+                WebRequest webRequest = WebRequest.Create(absoluteUrl);
+                webRequest.Credentials = CredentialCache.DefaultCredentials;
+                if (metaData != null)
+                {
+                    DateTime lastModifiedUTCDate = metaData.LastModifiedUTCDate;
+                    if (absoluteUrl.ToLower().StartsWith("http://") || absoluteUrl.ToLower().StartsWith("https://"))
+                    {
+                        HttpWebRequest httpWebRequest = webRequest as HttpWebRequest;
+                        httpWebRequest.IfModifiedSince = metaData.LastModifiedUTCDate;
+                    }
+                }
+
+                WebResponse webResponse = null;
+                bool fileNotModified = false;
+                DateTime fileLastModifiedOnServer = DateTime.MinValue;
+                try
+                {
+                    webResponse = webRequest.GetResponse();
+                }
+                catch (WebException ex)
+                {
+                    bool triedFallbackLoadFromCache = false;
+                    if (ex.Status == WebExceptionStatus.NameResolutionFailure)
+                    {
+                        Logger.Error("Cannot resolve the DNS while trying to download {0}, are you connected to the Internet or a local network ? We will try to load the cached version of the file if it exists.", absoluteUrl);
+                        fileNotModified = true;
+                        triedFallbackLoadFromCache = true;
+                    }
+                    else if (ex.Status == WebExceptionStatus.Timeout)
+                    {
+                        Logger.Error("Timeout while downloading {0}, are you connected to the Internet or a local network ? We will try to load the cached version of the file if it exists.", absoluteUrl);
+                        fileNotModified = true;
+                        triedFallbackLoadFromCache = true;
+                    }
+                    else if (ex.Status == WebExceptionStatus.ConnectFailure)
+                    {
+                        Logger.Error("Conneciton failure while downloading {0}, are you connected to the Internet or a local network ? We will try to load the cached version of the file if it exists.", absoluteUrl);
+                        fileNotModified = true;
+                        triedFallbackLoadFromCache = true;
+                    }
+                    if (!triedFallbackLoadFromCache)
+                    {
+                        if ((absoluteUrl.ToLower().StartsWith("http://") || absoluteUrl.ToLower().StartsWith("https://")) && ((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.NotModified)
+                        {
+                            fileNotModified = true;
+                        }
+                        else
+                        {
+                            throw;
+                        }
+                    }
+                }
+                if (absoluteUrl.ToLower().StartsWith("http://") || absoluteUrl.ToLower().StartsWith("https://"))
+                {
+                    if (fileNotModified)
+                    {
+                        _cache.TryGetFileFromDiskCache(absoluteUrl, out array);
+                    }
+                    else
+                    {
+                        if (((HttpWebResponse)webResponse).StatusCode != HttpStatusCode.OK)
+                        {
+                            throw new Exception(string.Format("PrefabFactoryXML: Error downloading a dependency '{0}' : {1}", absoluteUrl, ((HttpWebResponse)webResponse).StatusDescription));
+                        }
+                        fileLastModifiedOnServer = ((HttpWebResponse)webResponse).LastModified;
+                    }
+                }
+                if (!fileNotModified)
+                {
+                    using (System.IO.Stream stream = webResponse.GetResponseStream())
+                    {
+                        System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
+                        stream.CopyTo(memoryStream, 1048576);
+                        array = memoryStream.ToArray();
+                    }
+                    _cache.AddOrReplaceFileInDiskCache(absoluteUrl, array, fileLastModifiedOnServer);
+                    webResponse.Close();
+                }
+                return array;
+            }
+            catch (Exception ex2)
+            {
+                string text = string.Format("An exception was triggered while trying to download the file '{0}'... {1}\n{2}", absoluteUrl, ex2.Message, ex2.StackTrace);
+                Console.WriteLine(text);
+                throw new Exception(string.Format("An exception was triggered while trying to download the file '{0}'", absoluteUrl), ex2);
+            }
+        }
+    }
+}

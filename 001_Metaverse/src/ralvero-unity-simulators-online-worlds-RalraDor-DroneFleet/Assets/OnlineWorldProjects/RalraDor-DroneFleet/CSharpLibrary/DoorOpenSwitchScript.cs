@@ -1,0 +1,7 @@
+using System;
+using RalraDor.Metaverse.FakeUnity;
+
+public class DoorOpenSwitchScript : MonoBehaviour
+{
+    public EventHandler<EventArgs> CollisionEnters;
+}

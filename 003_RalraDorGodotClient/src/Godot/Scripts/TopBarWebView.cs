@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using System.Net.Http.Json;
+using Godot;
+using Metaverse.CommonLibrary;
+using Metaverse.CommonLibrary.CommunicationToJS;
+using Metaverse.CommonLibrary.DbObjects;
+using Metaverse.FakeUnityLibrary;
+using Newtonsoft.Json;
+
+public partial class TopBarWebView : WebViewOverlayContainer
+{
+	public void SaveCyrilorXMLFile(int id, string fileContent)
+	{
+		SendMessageToJSSide("pont_objets", "sauve_fichier", new List<string>() { id.ToString(), fileContent });
+	}
+}

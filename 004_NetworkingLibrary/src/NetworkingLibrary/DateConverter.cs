@@ -1,0 +1,24 @@
+namespace RalraDor.Network.CommonLibrary
+{
+using System;
+
+public class DateConverter
+{
+    public static DateTime UtcTimeStampStringToUTCDate(string utcTimeStampAsString)
+    {
+        Int32 model = Int32.Parse(utcTimeStampAsString);
+
+        DateTime dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc);
+        dtDateTime = dtDateTime.AddSeconds(model);
+        return dtDateTime;
+    }
+
+    public static string UTCDateToUtcTimeStampAsString(DateTime utcDate)
+    {
+        Int32 unixTimestamp = (Int32)(utcDate.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+        return unixTimestamp.ToString();
+    }
+
+
+}
+}

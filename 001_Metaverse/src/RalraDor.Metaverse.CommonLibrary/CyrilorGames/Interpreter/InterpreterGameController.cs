@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Net;
-using RalraDor.Network.Integration.ListenServer;
 using RalraDor.Metaverse.FakeUnity;
 using RalraDor.Network.ClientLibrary;
 using RalraDor.Metaverse.FakeUnity.BulletUnity;

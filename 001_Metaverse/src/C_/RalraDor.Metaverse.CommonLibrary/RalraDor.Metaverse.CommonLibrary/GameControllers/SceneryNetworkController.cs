@@ -38,7 +38,7 @@ public class SceneryNetworkController
         IsConnected = false;
 
         _gameContextInstance.NetworkClient.IncomingNetworkMessageEvent = OnNetworkMessageEvent;
-        _gameContextInstance.NetworkClient.SendMessage("JOIN_PUBLIC_LANDING_ROOM", destinations: new List<Int32> { });
+        _gameContextInstance.NetworkClient.SendMessage("JOIN_PUBLIC_LANDING_ROOM", true, destinationsIds: new List<Int32> { });
     }
 
     public void ConnectToRoomCreateOrJoin(string roomName)
@@ -56,7 +56,7 @@ public class SceneryNetworkController
             try
             {
                 // join or create
-                _gameContextInstance.NetworkClient.SendMessage("CREATE_ROOM=I-" + roomName, destinations: new List<Int32> { });
+                _gameContextInstance.NetworkClient.SendMessage("CREATE_ROOM=I-" + roomName, true, destinationsIds: new List<Int32> { });
             }
             catch (Exception e)
             {
@@ -72,7 +72,7 @@ public class SceneryNetworkController
 
         if (_gameContextInstance.NetworkClient.IncomingNetworkMessageEvent == null)
             _gameContextInstance.NetworkClient.IncomingNetworkMessageEvent = OnNetworkMessageEvent;
-        _gameContextInstance.NetworkClient.SendMessage(message, destinations: destinations == null ? new List<Int32> { } : destinations);
+        _gameContextInstance.NetworkClient.SendMessage(message, requireReliableConnection, destinationsIds: destinations == null ? new List<Int32> { } : destinations);
     }
 
     public void OnNetworkMessageEvent(Object sender, NetworkMessageEventArgs e)
@@ -84,7 +84,7 @@ public class SceneryNetworkController
             {
                 CurrentZoneId = splitResult[1];
 
-                _gameContextInstance.NetworkClient.SendMessage("MY_INFO=" + _gameContextInstance.UserInfo.GetNickName(), destinations: new List<Int32> { e.Message.SenderId });
+                _gameContextInstance.NetworkClient.SendMessage("MY_INFO=" + _gameContextInstance.UserInfo.GetNickName(), true, destinationsIds: new List<Int32> { e.Message.SenderId });
 
                 Logger.Debug($"SceneryNetworkController [{_gameControllerClassName}] connected to zoneId: {CurrentZoneId}");
                 IsConnected = true;
@@ -100,7 +100,7 @@ public class SceneryNetworkController
             Logger.Debug("SceneryNetworkController [{0}] The room {1} already exists... joining it.", _gameControllerClassName, splitResult[1]);
 
             // A room already exist, lets try to join it
-            _gameContextInstance.NetworkClient.SendMessage("JOIN_ROOM=" + splitResult[1], destinations: new List<Int32> { });
+            _gameContextInstance.NetworkClient.SendMessage("JOIN_ROOM=" + splitResult[1], true, destinationsIds: new List<Int32> { });
 
         }
         else if (e.Message.MessageValue.StartsWith("NoAvailablePublicRoomFound"))

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using Newtonsoft.Json;
 
 namespace RalraDor.Metaverse.CommonLibrary
 {
@@ -23,8 +25,20 @@ namespace RalraDor.Metaverse.CommonLibrary
         
         public string JSEngineLibrariesBasePath = string.Empty;
         public string PresenceUrl = "https://presence.example/";
+        /// <summary>
+        /// Path of the custom configuration file (JSON), beside the executable by default.
+        /// </summary>
+        public static string CustomConfigFilePath = Path.Combine(AppContext.BaseDirectory, "custom_config.json");
         public void TryLoadCustomConfig()
         {
+            if (!File.Exists(CustomConfigFilePath))
+                return;
+            CustomConfigSerializable customConfig = JsonConvert.DeserializeObject<CustomConfigSerializable>(File.ReadAllText(CustomConfigFilePath));
+            AsyncNetworkServerIP = customConfig.AsyncNetworkServerIP;
+            AsyncNetworkServerTcpPort = customConfig.AsyncNetworkServerTcpPort;
+            AsyncNetworkServerUdpPort = customConfig.AsyncNetworkServerUdpPort;
+            NtpServerHostname = customConfig.NtpServerHostname;
+            PresenceUrl = customConfig.PresenceUrl;
         }
     }
 }

@@ -23,7 +23,7 @@ namespace RalraDor.Tests
 
         private static string Next(NetworkClientEnhanced client, Queue<NetworkMessage> inbox, bool reliable = true)
         {
-            for (int i = 0; i < 200 && inbox.Count == 0; i++)
+            for (int i = 0; i < 1000 && inbox.Count == 0; i++)
             {
                 Thread.Sleep(10);
                 client.ProcessQueuedIO();

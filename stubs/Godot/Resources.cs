@@ -305,6 +305,12 @@ namespace Godot
 
         /// <summary>The albedo (base color).</summary>
         public Color AlbedoColor { get; set; } = new Color(1f, 1f, 1f, 1f);
+
+        /// <summary>The normal map is used.</summary>
+        public bool NormalEnabled { get; set; }
+
+        /// <summary>The normal map texture.</summary>
+        public Texture2D NormalTexture { get; set; }
     }
 
     /// <summary>

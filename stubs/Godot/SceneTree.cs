@@ -49,6 +49,12 @@ namespace Godot
         internal static SceneTree Current => _current;
 
         /// <summary>
+        /// Stand-in only: the node tree is not thread-safe; other threads that touch the node tree take this lock,
+        /// and RunFrame holds it for the whole frame.
+        /// </summary>
+        public static readonly object MainLoopLock = new object();
+
+        /// <summary>
         /// The root window.
         /// </summary>
         public Window Root { get; }
@@ -105,14 +111,15 @@ namespace Godot
         }
 
         /// <summary>
-        /// Stand-in only: processes one frame synchronously on the calling thread: deferred calls and posted
-        /// continuations, _Process of every processed node in tree order, timers, then the nodes queued for freeing.
+        /// Stand-in only: processes one frame synchronously on the calling thread, holding MainLoopLock: deferred calls
+        /// and posted continuations, _Process of every processed node in tree order, timers, then the nodes queued for freeing.
         /// </summary>
         public void RunFrame(double delta)
         {
             _loopThread = Thread.CurrentThread;
             SynchronizationContext previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(_synchronizationContext);
+            Monitor.Enter(MainLoopLock);
             try
             {
                 FlushPosted();
@@ -129,6 +136,7 @@ namespace Godot
             }
             finally
             {
+                Monitor.Exit(MainLoopLock);
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
         }

@@ -71,7 +71,7 @@ namespace RalraDor.Metaverse.FakeUnity
         /// <summary>
         /// The rotation of angle degrees around an axis.
         /// </summary>
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        internal static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             global::Godot.Vector3 godotAxis = new global::Godot.Vector3(axis.x, axis.y, axis.z).Normalized();
             return FromGodotMath(new global::Godot.Quaternion(godotAxis, angle * MathF.PI / 180f));
@@ -80,7 +80,7 @@ namespace RalraDor.Metaverse.FakeUnity
         /// <summary>
         /// The inverse rotation.
         /// </summary>
-        public static Quaternion Inverse(Quaternion rotation)
+        internal static Quaternion Inverse(Quaternion rotation)
         {
             return FromGodotMath(rotation.AsGodotMath().Normalized().Inverse());
         }

@@ -20,16 +20,6 @@ namespace RalraDor.Metaverse.FakeUnity
         }
 
         /// <summary>
-        /// Width in pixels.
-        /// </summary>
-        public int width => Image.GetWidth();
-
-        /// <summary>
-        /// Height in pixels.
-        /// </summary>
-        public int height => Image.GetHeight();
-
-        /// <summary>
         /// The pixels.
         /// </summary>
         internal global::Godot.Image Image { get; private set; }

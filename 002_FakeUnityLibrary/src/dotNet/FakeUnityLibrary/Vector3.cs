@@ -32,12 +32,12 @@ namespace RalraDor.Metaverse.FakeUnity
         /// <summary>(1, 0, 0).</summary>
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         /// <summary>(0, 0, 1).</summary>
-        public static Vector3 forward => new Vector3(0f, 0f, 1f);
+        internal static Vector3 forward => new Vector3(0f, 0f, 1f);
 
         /// <summary>
         /// Length of the vector.
         /// </summary>
-        public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
+        internal float magnitude => MathF.Sqrt(x * x + y * y + z * z);
 
         /// <summary>
         /// The vector with length 1, or zero when it is too small.
@@ -84,7 +84,7 @@ namespace RalraDor.Metaverse.FakeUnity
         /// <summary>
         /// Cross product (Unity's formula, the same numbers as in a right-handed space).
         /// </summary>
-        public static Vector3 Cross(Vector3 a, Vector3 b)
+        internal static Vector3 Cross(Vector3 a, Vector3 b)
         {
             return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         }

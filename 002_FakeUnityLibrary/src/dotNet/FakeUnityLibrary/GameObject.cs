@@ -156,13 +156,18 @@ namespace RalraDor.Metaverse.FakeUnity
         }
 
         /// <summary>
-        /// True when this game object and all its parents are active.
+        /// True when this game object and the game objects of the nodes above its node are active.
         /// </summary>
         internal bool IsActiveInHierarchy()
         {
-            for (Transform t = _transform; t != null; t = t.parent)
+            if (!_activeSelf)
             {
-                if (!t.gameObject._activeSelf)
+                return false;
+            }
+            for (global::Godot.Node node = Node3D?.GetParent(); node != null; node = node.GetParent())
+            {
+                GameObject go = FromNode(node);
+                if (go != null && !go._activeSelf)
                 {
                     return false;
                 }

@@ -9,6 +9,8 @@ namespace RalraDor.Metaverse.FakeUnity
     /// </summary>
     public class Transform : Component
     {
+        private Transform _parent;
+
         internal Transform(GameObject go)
         {
             gameObject = go;
@@ -23,8 +25,6 @@ namespace RalraDor.Metaverse.FakeUnity
         /// The game object's Godot node.
         /// </summary>
         public global::Godot.Node3D Node3D => gameObject.Node3D;
-
-        private Transform _parent;
 
         /// <summary>
         /// The parent transform, or null. Setting it moves this transform between the parents' ChildrenTransforms

@@ -38,6 +38,7 @@ namespace RalraDor.Metaverse.CommonLibrary{
             MessagesRouter.RegisterConsumer("@/Room/DefineAuthoritativeUserId", this);
 
             NetworkController = new SceneryNetworkController(_gameContextInstance, "LandingGameController");
+            NetworkController.SceneryNetworkControllerMessageReceived += NetworkController_onNetworkControllerMessageReceived;
             
             LocalPlayerController = localPlayerController;
             LocalPlayerController.InteractionTriggered += LocalPlayerController_onInteractionTriggered;

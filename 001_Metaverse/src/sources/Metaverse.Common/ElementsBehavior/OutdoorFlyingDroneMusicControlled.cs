@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RalraDor.Commons;
 using RalraDor.Metaverse;
 using RalraDor.Metaverse.FakeUnity;
 using RalraDor.Network.CommonLibrary;

@@ -1,11 +1,6 @@
 using System;
-using RalraDor.Commons;
 using RalraDor.Metaverse.FakeUnity;
-using RalraDor.Metaverse.HUD;
-using RalraDor.Metaverse.ModularMenu;
-using RalraDor.Metaverse.Telescopes;
 using RalraDor.Network.CommonLibrary;
-using RalraDor.Network.Protocol;
 
 namespace RalraDor.Metaverse
 {

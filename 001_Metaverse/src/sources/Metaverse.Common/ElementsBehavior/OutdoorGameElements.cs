@@ -1,9 +1,7 @@
-using RalraDor.Common;
 using RalraDor.Metaverse.FakeUnity;
 
 using System.Collections.Generic;
 
-using RalraDor.Commons;
 
 namespace RalraDor.Metaverse
 {

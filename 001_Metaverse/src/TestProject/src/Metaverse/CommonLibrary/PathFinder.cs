@@ -192,11 +192,11 @@ namespace RalraDor.Metaverse.CommonLibrary
         public FakeUnity.Vector3 Position { get; private set; }
         public List<string> ConnectedNodesIds;
         
-        public PathFinderNode(string nodeId, FakeUnity.Vector3 position, List<string> connectedNodesIds)
+        public PathFinderNode(string nodeId, FakeUnity.Vector3 position, List<string> adjacentsNodesIds)
         {
             NodeId = nodeId;
             Position = position;
-            ConnectedNodesIds = connectedNodesIds;
+            ConnectedNodesIds = adjacentsNodesIds;
         }
         public override string ToString()
         {

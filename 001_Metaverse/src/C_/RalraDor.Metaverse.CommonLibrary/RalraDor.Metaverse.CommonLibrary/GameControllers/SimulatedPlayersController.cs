@@ -50,6 +50,10 @@ public class SimulatedPlayersController : IMessageConsumer
         }
     }
 
+    /// <summary>
+    /// The simulated player SimulatedPlayer[playerId] under the container; created from its prefab and initialised in
+    /// the given mode when it does not exist yet.
+    /// </summary>
     private SimulatedPlayerIA GetOrCreateSimulatedPlayer(int playerId, SimulatedPlayerIA.SimulatedPlayerIAMode mode)
     {
         Transform simulatedPlayerTransform = _simulatedPlayersContainerGO.transform.Find("SimulatedPlayer" + playerId);

@@ -32,7 +32,7 @@ namespace RalraDor.Metaverse.CommonLibrary
                 referencePathParts.Last().IndexOf('.') > - 1
             )
             {
-                referencePathParts = referencePathParts.SkipLast().ToList();
+                referencePathParts = referencePathParts.SkipLast(1).ToList();
             }
 
             List<string> pathPartsToAnalyse = SplitPathAnySeparator(relativePath);
@@ -101,7 +101,7 @@ namespace RalraDor.Metaverse.CommonLibrary
                 referencePathParts.Last().IndexOf('.') > -1
             )
             {
-                referencePathParts = referencePathParts.SkipLast().ToList();
+                referencePathParts = referencePathParts.SkipLast(1).ToList();
             }
 
             List<string> relativeParts = new List<string>();

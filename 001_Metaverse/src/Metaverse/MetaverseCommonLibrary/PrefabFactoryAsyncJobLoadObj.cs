@@ -73,6 +73,7 @@ namespace RalraDor.Metaverse.CommonLibrary
             catch (Exception e)
             {
                 Logger.Error("Exception while async loading of an OBJ file: {0}\n{1}", e.Message, e.StackTrace);
+                _isFinished = true;
             }    
         }
 

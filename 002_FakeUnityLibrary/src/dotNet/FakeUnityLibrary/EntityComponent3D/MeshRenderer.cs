@@ -8,7 +8,8 @@ namespace RalraDor.Metaverse.FakeUnity.EntityComponent3D
         private global::Godot.StandardMaterial3D _material;
 
         /// <summary>
-        /// The renderer's material, set as the node's material override when the node is a MeshInstance3D.
+        /// The renderer's material, set as the node's material override when the node is a MeshInstance3D (a standard
+        /// material already set there, such as the OBJ loader's unshaded one, is taken as it is).
         /// </summary>
         internal global::Godot.StandardMaterial3D Material
         {
@@ -19,6 +20,7 @@ namespace RalraDor.Metaverse.FakeUnity.EntityComponent3D
                     _material = new global::Godot.StandardMaterial3D();
                     if (gameObject.Node3D is global::Godot.MeshInstance3D meshInstance)
                     {
+                        _material = meshInstance.MaterialOverride as global::Godot.StandardMaterial3D ?? _material;
                         meshInstance.MaterialOverride = _material;
                     }
                 }

@@ -1,7 +1,6 @@
 using System;
 using Godot;
 using RalraDor.Metaverse.FakeUnity;
-using RalraDor.Metaverse.FakeUnity.Components;
 
 namespace RalraDor.Metaverse.CommonLibrary
 {

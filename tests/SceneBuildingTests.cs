@@ -10,6 +10,7 @@ using RalraDor.Metaverse.CommonLibrary;
 using RalraDor.Metaverse.CommonLibrary.EditorUtility;
 using RalraDor.Metaverse.FakeUnity;
 using RalraDor.Metaverse.FakeUnity.BulletUnity;
+using RalraDor.Metaverse.FakeUnity.EngineReactor;
 using Xunit;
 
 namespace RalraDor.Tests
@@ -31,8 +32,10 @@ namespace RalraDor.Tests
             public Scenery()
             {
                 ResourceLoader.RegisterScene("res://Scenes/PhysicsShapeGizmoNodeScene.tscn", () => new PhysicsShapeGizmoNode());
-                Context.SetBPhysicsWorldAndInstanciatePrefabFactory(new BPhysicsWorld());
                 Container.BuildFromGodotNode3D(Container, new Node3D { Name = "DynamicObjectsContainer" });
+                EngineReactorPhysicsWorld physics = Container.AddComponent<EngineReactorPhysicsWorld>();
+                physics.Initialize(Container);
+                Context.SetBPhysicsWorldAndInstanciatePrefabFactory(physics.PhysicWorld);
                 Builder = new InterpreterBuilder(Context, Container, null, null);
             }
 
@@ -98,6 +101,7 @@ namespace RalraDor.Tests
             BRigidBody crateBody = crate.GetComponent<BRigidBody>();
             Assert.Equal(CollisionFlags.None, crateBody.collisionFlags);
             Near(1, crateBody.mass);
+            Assert.Same(scenery.Context.BPhysicsWorld, crateBody.world);
             var floor = root.Find("Floor");
             Assert.Equal(CollisionFlags.StaticObject, floor.GetComponent<BRigidBody>().collisionFlags);
             Near(5, floor.Find("auto_physics_rb-box_Box").GetComponent<BBoxShape>().LocalScaling.x);

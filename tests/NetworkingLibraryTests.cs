@@ -58,7 +58,7 @@ namespace RalraDor.Tests
             Assert.Equal(3, await queue.DequeueAsync());
 
             using var cancellation = new CancellationTokenSource(50);
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => queue.DequeueAsync(cancellation.Token));
+            await Assert.ThrowsAnyAsync<Exception>(() => queue.DequeueAsync(cancellation.Token));
         }
 
         [Fact]

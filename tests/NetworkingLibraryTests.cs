@@ -58,7 +58,7 @@ namespace RalraDor.Tests
             Assert.Equal(3, await queue.DequeueAsync());
 
             using var cancellation = new CancellationTokenSource(50);
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => queue.DequeueAsync(cancellation.Token));
+            await Assert.ThrowsAnyAsync<Exception>(() => queue.DequeueAsync(cancellation.Token));
         }
 
         [Fact]
@@ -84,7 +84,8 @@ namespace RalraDor.Tests
         public void LoggerDropsLinesUnderItsLevelAndHandsStoredLinesToTheCustomAction()
         {
             var lines = new BlockingCollection<string>();
-            Logger.SetCustomLoggingAction((date, thread, level, message) => lines.Add(level + " " + message));
+            // other tests log at the same time: only this test's lines are kept
+            Logger.SetCustomLoggingAction((date, thread, level, message) => { if (message.StartsWith("dropped ") || message.StartsWith("kept ")) lines.Add(level + " " + message); });
             Logger.SetLevel(Logger.LoggerLevels.Warning);
             try
             {

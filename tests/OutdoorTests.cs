@@ -1,13 +1,174 @@
 using System.Collections.Generic;
+using System.Reflection;
+using System.Threading;
+using Godot;
 using RalraDor.Metaverse;
 using RalraDor.Metaverse.CommonLibrary;
+using RalraDor.Metaverse.CommonLibrary.Outdoor;
+using RalraDor.Metaverse.FakeUnity;
+using RalraDor.Metaverse.FakeUnity.BulletUnity;
+using RalraDor.Metaverse.FakeUnity.EngineReactor;
+using RalraDor.Metaverse.FakeUnity.TMPro;
+using RalraDor.Network.ClientLibrary;
+using RalraDor.Network.CommonLibrary;
+using RalraDor.Network.CommonLibrary.Serializable;
+using RalraDor.Network.Server;
 using Xunit;
 using Vector3 = RalraDor.Metaverse.FakeUnity.Vector3;
 
 namespace RalraDor.Tests
 {
+    [Collection("Godot")]
     public class OutdoorTests
     {
+        // Records what is sent to the network and what is routed to it.
+        private class Recorder : NetworkClient, IMessageConsumer
+        {
+            public List<string> Log = new List<string>();
+            public override void ProcessQueuedIO() { }
+            public override void SendMessage(string messageValue, bool requireReliableConnection, NetworkMessageType messageType = default, List<int> destinationsIds = null) => Log.Add("sent " + messageValue);
+            public override void Dispose() { }
+            public void ProcessMessage(InGameMessage message) => Log.Add("routed " + message.RawMessage);
+        }
+
+        private readonly Recorder _recorder = new Recorder();
+        private readonly GameContext _gameContext;
+        private readonly SceneryNetworkController _networkController;
+
+        public OutdoorTests()
+        {
+            _gameContext = new GameContext(false) { NetworkClient = _recorder };
+            _networkController = new SceneryNetworkController(_gameContext, "Test") { IsConnected = true };
+        }
+
+        private static GameObject Node(string name, GameObject parent = null)
+        {
+            GameObject go = new GameObject();
+            go.BuildFromGodotNode3D(go, new Node3D { Name = name });
+            if (parent != null)
+                go.transform.parent = parent.transform;
+            return go;
+        }
+
+        private static GameObject WithSounds(GameObject go, params string[] names)
+        {
+            foreach (string name in names)
+                Node(name, go).AddComponent<AudioSource>();
+            return go;
+        }
+
+        // Runs the reactor's updates of a behaviour for some seconds of 0.1 s frames.
+        private static void Frames(IEngineReactorBehaviour behaviour, float seconds)
+        {
+            typeof(Time).GetMethod("SetDeltaTime", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { 0.1f });
+            for (int i = 0; i < (int)System.Math.Round(seconds * 10); i++)
+                behaviour.OnUpdateByReactor();
+        }
+
+        private List<string> TakeLog()
+        {
+            List<string> log = new List<string>(_recorder.Log);
+            _recorder.Log.Clear();
+            return log;
+        }
+
+        [Fact]
+        public void OrchestratorRunsItsTimedStatesAsAuthorityAndReplaysReceivedStatesOtherwise()
+        {
+            var router = new MessagesRouter();
+            foreach (string route in new[] { "@/BigAirlock/OpenDoors", "@/BigAirlock/CloseDoors", "@/FlyingDrones/StartInvasion", "@/FlyingDrones/StopInvasion", "@/WallClock/SetDisplay", "@/WallClock/Reset" })
+                router.RegisterConsumer(route, _recorder);
+            GameObject wallClock = Node("WallClock");
+            TextMeshPro display = Node("TmpText", wallClock).AddComponent<TextMeshPro>();
+            WallClockController clock = wallClock.AddComponent<WallClockController>();
+            clock.OnAwakeByReactor();
+            router.RegisterConsumer("@/WallClock/SetDisplay", clock);
+            router.RegisterConsumer("@/WallClock/Reset", clock);
+            var orchestrator = new OutdoorGameOrchestrator();
+            orchestrator.Initialize(_gameContext, router, _networkController);
+            orchestrator.SetAuthority(true);
+            void Run(float seconds) { for (int i = 0; i < seconds * 4; i++) orchestrator.Update(0.25f); }
+            string[] waiting = { "sent @/Orchestrator/EnterState§WaitingForAttack", "routed @/BigAirlock/OpenDoors§65536", "routed @/WallClock/Reset", "sent @/WallClock/Reset" };
+
+            Run(0.25f);
+            Assert.Equal(waiting, TakeLog());
+            Assert.Equal("--:--", display.text);
+            Run(10);
+            Assert.Empty(TakeLog());
+            Run(0.25f);
+            Assert.Equal(new[] { "sent @/Orchestrator/EnterState§AttackStarting" }, TakeLog());
+            Run(10);
+            Assert.Empty(TakeLog());
+            Run(0.25f);
+            Assert.Equal(new[] { "sent @/Orchestrator/EnterState§AttackInProgress", "routed @/BigAirlock/CloseDoors", "routed @/FlyingDrones/StartInvasion" }, TakeLog());
+            Run(0.25f);
+            Assert.Equal(new[] { "routed @/WallClock/SetDisplay§59", "sent @/WallClock/SetDisplay§59" }, TakeLog());
+            Assert.Equal("00:59", display.text);
+            Run(60);
+            List<string> log = TakeLog();
+            Assert.Equal(59 * 2 + 2, log.Count);
+            Assert.Equal(new[] { "sent @/WallClock/SetDisplay§0", "sent @/Orchestrator/EnterState§AttackFinishing", "routed @/FlyingDrones/StopInvasion" }, log.GetRange(log.Count - 3, 3));
+            Assert.Equal("00:00", display.text);
+            Run(15);
+            Assert.Empty(TakeLog());
+            Run(0.25f);
+            Assert.Equal(waiting, TakeLog());
+            Assert.Equal("--:--", display.text);
+
+            var follower = new OutdoorGameOrchestrator();
+            follower.Initialize(_gameContext, router, _networkController);
+            router.RegisterConsumer("@/Orchestrator/EnterState", follower);
+            router.RouteMessage(new InGameMessage("@/Orchestrator/EnterState§AttackInProgress"));
+            follower.Update(100);
+            Assert.Equal(new[] { "routed @/BigAirlock/CloseDoors", "routed @/FlyingDrones/StartInvasion" }, TakeLog());
+        }
+
+        [Fact]
+        public void BigAirlockOpensItsDoorsKeepsThemOpenForTheGivenTimeAndClosesThem()
+        {
+            GameObject sas = WithSounds(Node("sas-ensemble"), "OpenCloseAudioSource", "OpenDoorAlarmAudioSource");
+            Transform left = Node("porte-gauche", sas).transform;
+            Transform right = Node("porte-droite", sas).transform;
+            Node("DoorOpenSwitch", sas).AddComponent<DoorOpenSwitchScript>();
+            BigAirlockController airlock = sas.AddComponent<BigAirlockController>();
+            airlock.Initialize(_gameContext);
+            airlock.OnAwakeByReactor();
+
+            airlock.ProcessMessage(new InGameMessage("@/BigAirlock/OpenDoors", "8"));
+            Frames(airlock, 6);
+            Assert.Equal(BigAirlockController.DoorsOpenState.Open, airlock.OpenState);
+            Assert.Equal(3.5f, left.position.z, 0.01);
+            Assert.Equal(-3.5f, right.position.z, 0.01);
+            Frames(airlock, 1.5f);
+            Assert.Equal(BigAirlockController.DoorsOpenState.Open, airlock.OpenState);
+            Frames(airlock, 1);
+            Assert.Equal(BigAirlockController.DoorsOpenState.Closing, airlock.OpenState);
+            Frames(airlock, 5.5f);
+            Assert.Equal(BigAirlockController.DoorsOpenState.Closed, airlock.OpenState);
+            Assert.Equal(0, left.position.z, 0.01);
+        }
+
+        [Fact]
+        public void VortexOpensAndCloses()
+        {
+            VortexController vortex = WithSounds(Node("Vortex_0"), "OpenAudioSource", "CloseAudioSource").AddComponent<VortexController>();
+            vortex.OnAwakeByReactor();
+            vortex.Initialize(_gameContext, 0, _networkController);
+
+            vortex.Open();
+            Frames(vortex, 4.5f);
+            Assert.Equal(VortexController.VortexOpenState.Opening, vortex.OpenState);
+            Frames(vortex, 0.7f);
+            Assert.Equal(VortexController.VortexOpenState.Open, vortex.OpenState);
+            Assert.Equal(7.5f, vortex.transform.localScale.x, 0.01);
+            vortex.Close();
+            Frames(vortex, 1.5f);
+            Assert.Equal(VortexController.VortexOpenState.Closing, vortex.OpenState);
+            Frames(vortex, 0.7f);
+            Assert.Equal(VortexController.VortexOpenState.Closed, vortex.OpenState);
+            Assert.Equal(0, vortex.transform.localScale.x, 0.01);
+        }
+
         [Fact]
         public void PathFinderFindsTheShortestPathOverTheOutdoorNodesAndNoneBetweenUnconnectedNodes()
         {
@@ -24,6 +185,97 @@ namespace RalraDor.Tests
             };
             Assert.False(new PathFinder(islands).GetPathFomNodeToNode(islands["a"], islands["d"], out path));
             Assert.Empty(path);
+        }
+
+        [Fact]
+        public void ChoregraphyStepsThroughEachFormationWithEveryDroneAndSerialisesItsState()
+        {
+            var drones = new Dictionary<string, OutdoorFlyingDroneIA>();
+            foreach (char letter in "ABCDEFGHIJKLMNOP")
+                drones[letter.ToString()] = Node("Drone").AddComponent<OutdoorFlyingDroneIA>();
+
+            for (int formation = 0; formation < 3; formation++)
+            {
+                var choregraphy = new OutdoorFlyingDronesChoregraphy(_gameContext);
+                choregraphy.SetStateFromSerialized("1|" + formation + "|0|-1|0");
+                choregraphy.SetControlledDrones(drones);
+                Assert.Equal(16, choregraphy.GetRequiredDronesCount());
+                var steps = new List<string>();
+                for (int i = 0; i < 9; i++)
+                {
+                    // Each step gives every drone a goal: a drone missing from a step would throw.
+                    choregraphy.Update(2);
+                    steps.Add(choregraphy.GetStateSerialized().Split('|')[2]);
+                }
+                Assert.Equal(new[] { "1", "2", "3", "4", "5", "6", "7", "0", "1" }, steps);
+            }
+
+            var leader = new OutdoorFlyingDronesChoregraphy(_gameContext);
+            leader.SetStateFromSerialized("1|2|0|-1|0");
+            leader.SetControlledDrones(drones);
+            leader.Update(2.5f);
+            leader.Update(0.5f);
+            string state = leader.GetStateSerialized();
+            Assert.Equal("2|2|1|2000|500", state);
+            var follower = new OutdoorFlyingDronesChoregraphy(_gameContext);
+            follower.SetStateFromSerialized("1|0|0|-1|0");
+            follower.SetStateFromSerialized(state);
+            Assert.Equal("3|2", follower.GetStateSerialized().Substring(0, 3));
+            // An older state is skipped.
+            follower.SetStateFromSerialized("3|1|0|-1|0");
+            Assert.Equal("4|2", follower.GetStateSerialized().Substring(0, 3));
+        }
+
+        [Fact]
+        public void SimulatedPlayersControllerHandsARoutedMessageToThePlayerItNames()
+        {
+            GameObject container = Node("_simulatedPlayersContainer");
+            BPhysicsWorld world = Node("Physics").AddComponent<BPhysicsWorld>();
+            SimulatedPlayerIA Player(int id)
+            {
+                GameObject go = Node("SimulatedPlayer" + id, container);
+                go.AddComponent<BBoxShape>();
+                go.AddComponent<BRigidBody>().world = world;
+                SimulatedPlayerIA player = go.AddComponent<SimulatedPlayerIA>();
+                player.Initialize(_gameContext, id, SimulatedPlayerIA.SimulatedPlayerIAMode.DatabaseControlled);
+                return player;
+            }
+            SimulatedPlayerIA seven = Player(7);
+            SimulatedPlayerIA eight = Player(8);
+            var router = new MessagesRouter();
+            var controller = new SimulatedPlayersController(_gameContext, container, _networkController);
+            router.RegisterConsumer("@/SimUserAction/MoveToLocation", controller);
+
+            router.RouteMessage(new InGameMessage("@/SimUserAction/MoveToLocation", "7[[**]]10;0;0"));
+            Frames(seven, 0.3f);
+            Frames(eight, 0.3f);
+            Assert.Equal(3, seven.transform.position.x, 0.001);
+            Assert.Equal(0, eight.transform.position.x);
+        }
+
+        [Fact]
+        public void LandingGameControllerRoutesTheAuthoritativeUserIdFromItsNetworkController()
+        {
+            GameServer server = GameServer.Start(0, 0);
+            var gameContext = new GameContext(false) { UserInfo = new UserInfo() };
+            gameContext.NetworkClient = new NetworkClientEnhanced(7, new Configuration { AsyncNetworkServerIP = "127.0.0.1", AsyncNetworkServerTcpPort = server.TcpPort, AsyncNetworkServerUdpPort = server.UdpPort });
+            try
+            {
+                var landing = new LandingGameController();
+                landing.Initialize(gameContext, new LocalPlayerController(gameContext, null), null);
+                landing.NetworkController.ConnectToRoomCreateOrJoin("landing");
+                for (int i = 0; i < 1000 && gameContext.AuthoritativeUserId != 7; i++)
+                {
+                    Thread.Sleep(10);
+                    gameContext.Update();
+                }
+                Assert.Equal(7, gameContext.AuthoritativeUserId);
+            }
+            finally
+            {
+                gameContext.NetworkClient.Dispose();
+                server.Stop();
+            }
         }
     }
 }

@@ -80,41 +80,28 @@ public class SimulatedPlayersController : IMessageConsumer
     public void ProcessMessage(InGameMessage message)
     {
         var values = message.Message.Split(new[] { "[[**]]" }, StringSplitOptions.None);
+        var action = message.Route.Substring(message.Route.LastIndexOf('/') + 1);
 
+        // The local user's own move info (local player simulator mode) starts with the user's name.
         if (message.Route == "@/UserAction/MoveInfo")
-        {
-            if (values.Length < 3 || !Int32.TryParse(values[1], out var userPlayerId))
-                return;
-
-            GetOrCreateSimulatedPlayer(userPlayerId, SimulatedPlayerIA.SimulatedPlayerIAMode.ControlledByExternalAuthority).UpdateMoveInfo(values[2]);
-            return;
-        }
+            values = values[1..];
 
         if (values.Length < 2 || !Int32.TryParse(values[0], out var playerId))
             return;
 
-        if (message.Route == "@/SimUserAction/MoveInfo")
-        {
-            GetOrCreateSimulatedPlayer(playerId, SimulatedPlayerIA.SimulatedPlayerIAMode.ControlledByExternalAuthority).UpdateMoveInfo(values[1]);
-        }
-        else if (message.Route == "@/SimUserAction/MoveToLocation")
-        {
-            GetOrCreateSimulatedPlayer(playerId, SimulatedPlayerIA.SimulatedPlayerIAMode.DatabaseControlled).MoveToLocation(OutdoorFlyingDronesChoregraphyMaestro.UnserializeVector(values[1]));
-        }
-        else if (message.Route.EndsWith("/GrabGun"))
-        {
-            if (values.Length < 3)
-                return;
+        var simulatedPlayer = GetOrCreateSimulatedPlayer(playerId, action == "MoveToLocation"
+            ? SimulatedPlayerIA.SimulatedPlayerIAMode.DatabaseControlled
+            : SimulatedPlayerIA.SimulatedPlayerIAMode.ControlledByExternalAuthority);
 
-            GetOrCreateSimulatedPlayer(playerId, SimulatedPlayerIA.SimulatedPlayerIAMode.ControlledByExternalAuthority).GrabGun(values[1], values[2]);
-        }
-        else if (message.Route.EndsWith("/ReleaseGun"))
-        {
-            GetOrCreateSimulatedPlayer(playerId, SimulatedPlayerIA.SimulatedPlayerIAMode.ControlledByExternalAuthority).ReleaseGun(values[1]);
-        }
-        else if (message.Route.EndsWith("/ShotOnce"))
-        {
-            GetOrCreateSimulatedPlayer(playerId, SimulatedPlayerIA.SimulatedPlayerIAMode.ControlledByExternalAuthority).ShotOnce(values[1]);
-        }
+        if (action == "MoveInfo")
+            simulatedPlayer.UpdateMoveInfo(values[1]);
+        else if (action == "MoveToLocation")
+            simulatedPlayer.MoveToLocation(OutdoorFlyingDronesChoregraphyMaestro.UnserializeVector(values[1]));
+        else if (action == "GrabGun" && values.Length > 2)
+            simulatedPlayer.GrabGun(values[1], values[2]);
+        else if (action == "ReleaseGun")
+            simulatedPlayer.ReleaseGun(values[1]);
+        else if (action == "ShotOnce")
+            simulatedPlayer.ShotOnce(values[1]);
     }
 }

@@ -166,7 +166,7 @@ public class OutdoorScenery : MonoBehaviour, IEngineReactorBehaviour
     public void OnUpdateByReactor()
     {
         this.Update();
-        _gameContextInstance.Update();
+        _gameContextInstance?.Update();
 
     }
 

@@ -53,10 +53,10 @@ namespace RalraDor.Tests
 
             InterpreterBuilder builder = new InterpreterBuilder(_context, container, null, null);
             builder.SetConstructionFileContent(SceneXml, Path.Combine(AppContext.BaseDirectory, "examples", "scenes", "index.xml"));
-            bool built = false;
+            bool built = false; // the first build of a run is slow under x64 emulation
             builder.Build(() => built = true);
             Stopwatch watch = Stopwatch.StartNew();
-            while (!built && watch.Elapsed.TotalSeconds < 60)
+            while (!built && watch.Elapsed.TotalSeconds < 300)
             {
                 builder.Update();
                 Thread.Sleep(5);

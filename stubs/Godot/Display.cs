@@ -169,10 +169,14 @@ namespace Godot
     public static class OS
     {
         /// <summary>
-        /// Path of the running executable.
+        /// Path of the running program's executable (its entry assembly when it runs through the dotnet host, e.g. a test host).
         /// </summary>
         public static string GetExecutablePath()
         {
+            if (Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet")
+            {
+                return System.Reflection.Assembly.GetEntryAssembly()?.Location ?? Environment.ProcessPath;
+            }
             return Environment.ProcessPath;
         }
 

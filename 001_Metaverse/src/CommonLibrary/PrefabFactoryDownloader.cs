@@ -43,6 +43,7 @@ namespace RalraDor.Metaverse.CommonLibrary
             _cache = cache;
             _downloadTasks = new ConcurrentDictionary<string, InThreadDownloadTask>();
             Thread thread = new Thread(MainLoopThread);
+            thread.IsBackground = true;
             thread.Start();
         }
 

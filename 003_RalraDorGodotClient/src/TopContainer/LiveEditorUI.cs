@@ -1520,7 +1520,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
 
             var templateSrc = GetTemplateSrc(newTpl);
 
-            bool resourceIsAlreadyInCache = _cache.TryGetTransientTemplate(newTpl, ref assemblageText, ref assemblageUrl);
+            bool resourceIsAlreadyInCache = _cache.TryGetTransientTemplate(newTpl, out assemblageText, out assemblageUrl);
 
             if (!resourceIsAlreadyInCache)
             {
@@ -1545,7 +1545,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
                     stream.Position = 0;
                     using (StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8, true))
                     {
-                        _prefabFactoryXML.InstanciateFromXMLStream(GetAbsoluteUrl(url, _selectedFileUrl), reader, targetGo.transform, _templatesIdsDependencies, _prefabsUrlDependencies, _nodesTemplatesIds, ref _assemblageCachedResXmlText, ref _assemblageAbsoluteUrl, true);
+                        _prefabFactoryXML.InstanciateFromXMLStream(GetAbsoluteUrl(url, _selectedFileUrl), reader, targetGo.transform, _templatesIdsDependencies, _prefabsUrlDependencies, _nodesTemplatesIds, out _assemblageCachedResXmlText, out _assemblageAbsoluteUrl, true);
                     }
                 }
             }

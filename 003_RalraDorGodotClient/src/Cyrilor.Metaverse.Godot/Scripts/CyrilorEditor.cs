@@ -6,9 +6,11 @@ using RalraDor.Metaverse.FakeUnity;
 using RalraDor.Metaverse.FakeUnity.EngineReactor;
 using System.IO;
 using RalraDor.Metaverse.CommonLibrary;
+using RalraDor.Metaverse.CommonLibrary.CyrilorGames.Interpreter;
 using RalraDor.Network.CommonLibrary;
 using Microsoft.Extensions.Configuration;
 using WebViewOverlayContainer = Godot.WebViewOverlayContainer;
+using Vector3 = Godot.Vector3;
 
 public static class ConfigExtenstions
 {
@@ -191,7 +193,7 @@ public partial class CyrilorEditor : Node3D
 
             Engine.MaxFps = 24;
             _gameContextInstance = new GameContext(false);
-            _gameContextInstance.Configuration = new RalraDor.Metaverse.FakeUnity.Configuration();
+            _gameContextInstance.Configuration = new RalraDor.Metaverse.CommonLibrary.Configuration();
             _gameContextInstance.Configuration.JSEngineLibrariesBasePath = JSEngineScreenLibrariesBasePath;
 
             _cyrilorRootGameObject = new CyrilorRootGameObject();

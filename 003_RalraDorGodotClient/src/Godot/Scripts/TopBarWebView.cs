@@ -1,10 +1,6 @@
 using System.Collections.Generic;
 using System.Net.Http.Json;
 using Godot;
-using Metaverse.CommonLibrary;
-using Metaverse.CommonLibrary.CommunicationToJS;
-using Metaverse.CommonLibrary.DbObjects;
-using Metaverse.FakeUnityLibrary;
 using Newtonsoft.Json;
 
 public partial class TopBarWebView : WebViewOverlayContainer

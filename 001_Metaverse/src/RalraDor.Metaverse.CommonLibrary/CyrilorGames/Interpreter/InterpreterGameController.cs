@@ -345,7 +345,7 @@ namespace RalraDor.Metaverse.CommonLibrary.CyrilorGames.Interpreter
             {
                 // Check that the current file describes a floor available for other users to join using its dedicated name
                 String publicRoomName = Builder.GetTelepresenceRoomName();
-                if (!String.IsNullOrEmpty(publicRoomName))
+                if (!String.IsNullOrEmpty(publicRoomName) && _gameContextInstance.NetworkClient != null)
                     NetworkController.ConnectToRoomCreateOrJoin(publicRoomName);
 
                 // Inject scripts instance into the JSEngine

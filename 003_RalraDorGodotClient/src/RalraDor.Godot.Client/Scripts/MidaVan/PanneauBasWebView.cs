@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using RalraDor.Metaverse.FakeUnityLibrary;
-using RalraDor.Metaverse.GodotClient;
 using RalraDor.Network.CommonLibrary;
 using Godot;
 

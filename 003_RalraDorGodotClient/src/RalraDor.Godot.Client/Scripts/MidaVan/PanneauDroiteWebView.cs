@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Godot;
 using RalraDor.Metaverse.CommonLibrary;
-using RalraDor.Metaverse.FakeUnityLibrary;
-using RalraDor.Metaverse.GodotClient;
 using RalraDor.Network.CommonLibrary;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.Ini;

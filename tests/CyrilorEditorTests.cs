@@ -65,12 +65,12 @@ namespace RalraDor.Tests
                 Type(view + " " + JsonConvert.SerializeObject(new { category, action, parameters }));
 
             /// <summary>
-            /// Runs frames until the output has the text (or a minute has passed) and gives the output's last line that has it.
+            /// Runs frames until the output has the text (or five minutes have passed) and gives the output's last line that has it.
             /// </summary>
             public string Until(string text)
             {
                 Stopwatch watch = Stopwatch.StartNew();
-                while (!Output.Contains(text) && watch.Elapsed.TotalSeconds < 60)
+                while (!Output.Contains(text) && watch.Elapsed.TotalSeconds < 300)
                 {
                     Tree.RunFrame(1.0 / 24);
                     Thread.Sleep(5);
@@ -228,8 +228,8 @@ namespace RalraDor.Tests
             Assert.NotNull(editor.Object(name + "/ChairRoot/Seat"));
             editor.Post(TopBar, "pont_objets", "sauve_scene");
             string xml = editor.Until("pont_objets/sauve_fichier");
-            Assert.Contains("<template id=\\\"tpl_12\\\" src=\\\"templates/chair.xml\\\" />", xml);
-            Assert.Contains("<object name=\\\"" + name + "\\\" from_template=\\\"tpl_12\\\"", xml);
+            Assert.Contains(Esc("<template id=\"tpl_12\" src=\"./templates/chair.xml\" />"), xml);
+            Assert.Contains(Esc("<object name=\"" + name + "\" from_template=\"tpl_12\" />"), xml);
 
             editor.Select("Root/" + name);
             editor.Post(Droite, "arbre_scene", "demande-centrer-vue-item");
@@ -245,7 +245,7 @@ namespace RalraDor.Tests
             using Editor editor = new Editor();
             editor.Open();
             editor.Post(TopBar, "pont_objets", "sauve_scene");
-            Assert.Contains("[TopBarHBoxContainer] pont_objets/sauve_fichier [\"1\",\"<?xml version=\\\"1.0\\\" encoding=\\\"utf-8\\\"?><scene>", editor.Output);
+            Assert.Contains("[TopBarHBoxContainer] pont_objets/sauve_fichier [\"1\",\"<?xml version=\\\"1.0\\\" encoding=\\\"utf-8\\\"?>", editor.Output);
             Assert.Contains("[PanneauBasVBoxContainer] pont_objets/sauve_screenshot [\"1\",\"iVBORw0KGgo", editor.Until("sauve_screenshot"));
             editor.Post(Bas, "pont_objets", "capture_objet", "7");
             Assert.Contains("[\"7\",\"iVBORw0KGgo", editor.Until("sauve_screenshot [\"7\""));

@@ -30,6 +30,7 @@ namespace RalraDor.GodotClient.Host
         public static int Main(string[] args)
         {
             // The outdoor scenery's start will be chosen here by an argument; without one the editor starts.
+            // The settings' relative paths (the JS engine's library files) are taken from the program's folder.
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             SceneTree tree = new SceneTree();
             CyrilorEditor editor = BuildMainScene();

@@ -24,8 +24,7 @@ namespace RalraDor.Tests
         private static readonly string ExampleFolder = Path.Combine(AppContext.BaseDirectory, "examples", "scenes");
         private const string Scene = "SubViewportContainer/SubViewport/MasterSceneryNode/InterpreterSceneryView/DynamicObjectsContainer/ActiveConstruction/Root";
         private const string Droite = "PanneauDroiteHBoxContainer", Bas = "PanneauBasVBoxContainer", TopBar = "TopBarHBoxContainer", Chromos = "FullScreenWebViewHBoxContainer";
-        private static readonly object ChaosLock = new object();
-        private static HttpListener _chaos;
+        private static readonly Lazy<HttpListener> Chaos = new Lazy<HttpListener>(ServeExampleScenes);
 
         /// <summary>
         /// The editor started by the host's code on a fresh scene tree, with what it prints captured; the example scenes
@@ -40,7 +39,7 @@ namespace RalraDor.Tests
 
             public Editor()
             {
-                ServeExampleScenes();
+                _ = Chaos.Value;
                 _synchronizedOutput = TextWriter.Synchronized(_output);
                 Console.SetOut(_synchronizedOutput);
                 Console.SetError(_synchronizedOutput);
@@ -84,10 +83,7 @@ namespace RalraDor.Tests
                 Assert.Contains("[]", Until("arbre_scene/selectionne_racine"));
             }
 
-            public void Select(string path)
-            {
-                Post(Droite, "arbre_scene", "selection_dans_arbre", JsonConvert.SerializeObject(path));
-            }
+            public void Select(string path) => Post(Droite, "arbre_scene", "selection_dans_arbre", JsonConvert.SerializeObject(path));
 
             public float Height(string path)
             {
@@ -103,28 +99,24 @@ namespace RalraDor.Tests
             }
         }
 
-        private static void ServeExampleScenes()
+        private static HttpListener ServeExampleScenes()
         {
-            lock (ChaosLock)
+            HttpListener chaos = new HttpListener();
+            chaos.Prefixes.Add("http://127.0.0.1:8095/");
+            chaos.Start();
+            new Thread(() =>
             {
-                if (_chaos != null)
-                    return;
-                _chaos = new HttpListener();
-                _chaos.Prefixes.Add("http://127.0.0.1:8095/");
-                _chaos.Start();
-                new Thread(() =>
+                while (true)
                 {
-                    while (true)
-                    {
-                        HttpListenerContext context = _chaos.GetContext();
-                        string file = Path.Combine(ExampleFolder, context.Request.Url.AbsolutePath.TrimStart('/'));
-                        context.Response.StatusCode = File.Exists(file) ? 200 : 404;
-                        if (File.Exists(file))
-                            context.Response.OutputStream.Write(File.ReadAllBytes(file));
-                        context.Response.Close();
-                    }
-                }) { IsBackground = true }.Start();
-            }
+                    HttpListenerContext context = chaos.GetContext();
+                    string file = Path.Combine(ExampleFolder, context.Request.Url.AbsolutePath.TrimStart('/'));
+                    context.Response.StatusCode = File.Exists(file) ? 200 : 404;
+                    if (File.Exists(file))
+                        context.Response.OutputStream.Write(File.ReadAllBytes(file));
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            return chaos;
         }
 
         private static void Near(float expected, float actual) => Assert.Equal(expected, actual, 0.01);

@@ -25,17 +25,17 @@ namespace RalraDor.GodotClient.Host
         };
 
         /// <summary>
-        /// Starts the editor and runs it until quit; 1 when it cannot start.
+        /// Starts the editor, or the outdoor scenery, and runs it until quit; 1 when the editor cannot start.
         /// </summary>
         public static int Main(string[] args)
         {
-            // The outdoor scenery's start will be chosen here by an argument; without one the editor starts.
+            // "outdoor <user profile file>" starts the outdoor scenery; without an argument the editor starts.
             // The settings' relative paths (the JS engine's library files) are taken from the program's folder.
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             SceneTree tree = new SceneTree();
-            CyrilorEditor editor = BuildMainScene();
-            tree.Root.AddChild(editor);
-            if (editor._engineReactor == null)
+            Node main = args.Length > 0 && args[0] == "outdoor" ? BuildOutdoorScene(args.Length > 1 ? args[1] : "user_profile_a.json") : BuildMainScene();
+            tree.Root.AddChild(main);
+            if (main is CyrilorEditor editor && editor._engineReactor == null)
             {
                 Console.Error.WriteLine("The editor could not start: see the logged error (on Arm, the JS engine V8 cannot load).");
                 Logger.FlushAndStop();
@@ -48,7 +48,7 @@ namespace RalraDor.GodotClient.Host
                 do
                 {
                     line = Console.ReadLine() ?? "quit";
-                    Type(editor, line);
+                    Type(main, line);
                 } while (line.Trim() != "quit");
             }) { IsBackground = true }.Start();
             tree.Run();
@@ -86,9 +86,19 @@ namespace RalraDor.GodotClient.Host
         }
 
         /// <summary>
+        /// The outdoor scenery's start (to be added to the root) on a user profile file beside the executable.
+        /// </summary>
+        public static OutdoorSceneryStart BuildOutdoorScene(string userProfileFileName)
+        {
+            OutdoorSceneryStart outdoor = ResourceLoader.CreateScriptInstance<OutdoorSceneryStart>();
+            outdoor.UserProfileFileName = userProfileFileName;
+            return outdoor;
+        }
+
+        /// <summary>
         /// Hands a line the user typed to the main loop: the action runs at its next frame (the node tree is not thread-safe).
         /// </summary>
-        public static void Type(CyrilorEditor editor, string line)
+        public static void Type(Node editor, string line)
         {
             string[] words = line.Trim().Split(' ');
             if (words[0] == "quit")

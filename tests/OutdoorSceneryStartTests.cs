@@ -1,0 +1,66 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Godot;
+using RalraDor.GodotClient.Host;
+using RalraDor.Metaverse.CommonLibrary;
+using RalraDor.Metaverse.FakeUnity.TMPro;
+using RalraDor.Network.CommonLibrary.Serializable;
+using RalraDor.Network.Server;
+using Xunit;
+
+namespace RalraDor.Tests
+{
+    [Collection("Godot")]
+    public class OutdoorSceneryStartTests
+    {
+        [Fact]
+        public void TheSecondClientsWallClockFollowsTheAuthoritysCountdown()
+        {
+            GameServer server = GameServer.Start(0, 0);
+            string shippedConfig = Configuration.CustomConfigFilePath;
+            string shippedProfile = UserInfo.ProfileFilePath;
+            Configuration.CustomConfigFilePath = Path.Combine(Path.GetTempPath(), "outdoor_custom_config.json");
+            File.WriteAllText(Configuration.CustomConfigFilePath, $"{{\"AsyncNetworkServerIP\":\"127.0.0.1\",\"AsyncNetworkServerTcpPort\":{server.TcpPort},\"AsyncNetworkServerUdpPort\":{server.UdpPort}}}");
+            var tree = new SceneTree();
+            var first = Program.BuildOutdoorScene("user_profile_a.json");
+            var second = Program.BuildOutdoorScene("user_profile_b.json");
+            string Clock(OutdoorSceneryStart start) => start.OutdoorScenery.transform.Find("WallClock").Find("TmpText").GetComponent<TextMeshPro>().text;
+            void RunUntil(Func<bool> condition)
+            {
+                Stopwatch watch = Stopwatch.StartNew();
+                while (!condition() && watch.Elapsed.TotalSeconds < 10)
+                {
+                    tree.RunFrame(0.04);
+                    Thread.Sleep(10);
+                }
+                Assert.True(condition());
+            }
+            try
+            {
+                tree.Root.AddChild(first);
+                // The first creates the room, becomes its authority and resets its clock as it starts waiting for the attack.
+                RunUntil(() => Clock(first) == "--:--");
+                tree.Root.AddChild(second);
+                RunUntil(() => second.OutdoorScenery.GameController?.NetworkController.IsConnected == true);
+                lock (SceneTree.MainLoopLock)
+                {
+                    // 21 s: the attack starts, then is in progress.
+                    first.OutdoorScenery.GameController.Update(10.5f);
+                    first.OutdoorScenery.GameController.Update(10.5f);
+                }
+                RunUntil(() => Clock(second) == "00:59");
+                RunUntil(() => Clock(second) == "00:58");
+            }
+            finally
+            {
+                first._engineReactor?.Stop();
+                second._engineReactor?.Stop();
+                server.Stop();
+                Configuration.CustomConfigFilePath = shippedConfig;
+                UserInfo.ProfileFilePath = shippedProfile;
+            }
+        }
+    }
+}

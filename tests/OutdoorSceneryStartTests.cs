@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Godot;
 using RalraDor.GodotClient.Host;
@@ -13,16 +14,29 @@ using Xunit;
 namespace RalraDor.Tests
 {
     [Collection("Godot")]
-    public class OutdoorSceneryStartTests
+    public class OutdoorSceneryStartTests : IDisposable
     {
+        // The starts' clients are pointed at a game server stand-in on free ports.
+        private readonly GameServer _server = GameServer.Start(0, 0);
+        private readonly string _shippedConfig = Configuration.CustomConfigFilePath;
+        private readonly string _shippedProfile = UserInfo.ProfileFilePath;
+
+        public OutdoorSceneryStartTests()
+        {
+            Configuration.CustomConfigFilePath = Path.Combine(Path.GetTempPath(), "starts_custom_config.json");
+            File.WriteAllText(Configuration.CustomConfigFilePath, $"{{\"AsyncNetworkServerIP\":\"127.0.0.1\",\"AsyncNetworkServerTcpPort\":{_server.TcpPort},\"AsyncNetworkServerUdpPort\":{_server.UdpPort}}}");
+        }
+
+        public void Dispose()
+        {
+            _server.Stop();
+            Configuration.CustomConfigFilePath = _shippedConfig;
+            UserInfo.ProfileFilePath = _shippedProfile;
+        }
+
         [Fact]
         public void TheSecondClientsWallClockFollowsTheAuthoritysCountdown()
         {
-            GameServer server = GameServer.Start(0, 0);
-            string shippedConfig = Configuration.CustomConfigFilePath;
-            string shippedProfile = UserInfo.ProfileFilePath;
-            Configuration.CustomConfigFilePath = Path.Combine(Path.GetTempPath(), "outdoor_custom_config.json");
-            File.WriteAllText(Configuration.CustomConfigFilePath, $"{{\"AsyncNetworkServerIP\":\"127.0.0.1\",\"AsyncNetworkServerTcpPort\":{server.TcpPort},\"AsyncNetworkServerUdpPort\":{server.UdpPort}}}");
             var tree = new SceneTree();
             var first = Program.BuildOutdoorScene("user_profile_a.json");
             var second = Program.BuildOutdoorScene("user_profile_b.json");
@@ -57,9 +71,28 @@ namespace RalraDor.Tests
             {
                 first._engineReactor?.Stop();
                 second._engineReactor?.Stop();
-                server.Stop();
-                Configuration.CustomConfigFilePath = shippedConfig;
-                UserInfo.ProfileFilePath = shippedProfile;
+            }
+        }
+
+        [Fact]
+        public void TheFirstLandingClientIsTheSecondsAuthority()
+        {
+            var tree = new SceneTree();
+            var first = Program.BuildLandingScene("user_profile_a.json");
+            var second = Program.BuildLandingScene("user_profile_b.json");
+            int Authority(LandingSceneryStart start) => ((GameContext)typeof(LandingSceneryStart).GetField("_gameContextInstance", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(start)).AuthoritativeUserId;
+            try
+            {
+                tree.Root.AddChild(first);
+                Assert.True(SpinWait.SpinUntil(() => Authority(first) == 1, 10000));
+                tree.Root.AddChild(second);
+                Assert.True(SpinWait.SpinUntil(() => Authority(second) == 1, 10000));
+                Assert.Equal(first.LandingScenery.GameController.NetworkController.CurrentZoneId, second.LandingScenery.GameController.NetworkController.CurrentZoneId);
+            }
+            finally
+            {
+                first._engineReactor?.Stop();
+                second._engineReactor?.Stop();
             }
         }
     }

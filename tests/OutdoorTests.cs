@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Reflection;
-using System.Threading;
 using Godot;
 using RalraDor.Metaverse;
 using RalraDor.Metaverse.CommonLibrary;
@@ -9,10 +8,7 @@ using RalraDor.Metaverse.FakeUnity;
 using RalraDor.Metaverse.FakeUnity.BulletUnity;
 using RalraDor.Metaverse.FakeUnity.EngineReactor;
 using RalraDor.Metaverse.FakeUnity.TMPro;
-using RalraDor.Network.ClientLibrary;
 using RalraDor.Network.CommonLibrary;
-using RalraDor.Network.CommonLibrary.Serializable;
-using RalraDor.Network.Server;
 using Xunit;
 using Vector3 = RalraDor.Metaverse.FakeUnity.Vector3;
 
@@ -251,31 +247,6 @@ namespace RalraDor.Tests
             Frames(eight, 0.3f);
             Assert.Equal(3, seven.transform.position.x, 0.001);
             Assert.Equal(0, eight.transform.position.x);
-        }
-
-        [Fact]
-        public void LandingGameControllerRoutesTheAuthoritativeUserIdFromItsNetworkController()
-        {
-            GameServer server = GameServer.Start(0, 0);
-            var gameContext = new GameContext(false) { UserInfo = new UserInfo() };
-            gameContext.NetworkClient = new NetworkClientEnhanced(7, new Configuration { AsyncNetworkServerIP = "127.0.0.1", AsyncNetworkServerTcpPort = server.TcpPort, AsyncNetworkServerUdpPort = server.UdpPort });
-            try
-            {
-                var landing = new LandingGameController();
-                landing.Initialize(gameContext, new LocalPlayerController(gameContext, null), null);
-                landing.NetworkController.ConnectToRoomCreateOrJoin("landing");
-                for (int i = 0; i < 1000 && gameContext.AuthoritativeUserId != 7; i++)
-                {
-                    Thread.Sleep(10);
-                    gameContext.Update();
-                }
-                Assert.Equal(7, gameContext.AuthoritativeUserId);
-            }
-            finally
-            {
-                gameContext.NetworkClient.Dispose();
-                server.Stop();
-            }
         }
     }
 }

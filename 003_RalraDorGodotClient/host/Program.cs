@@ -25,15 +25,17 @@ namespace RalraDor.GodotClient.Host
         };
 
         /// <summary>
-        /// Starts the editor, or the outdoor scenery, and runs it until quit; 1 when the editor cannot start.
+        /// Starts the editor, the outdoor or the landing scenery, and runs it until quit; 1 when the editor cannot start.
         /// </summary>
         public static int Main(string[] args)
         {
-            // "outdoor <user profile file>" starts the outdoor scenery; without an argument the editor starts.
-            // The settings' relative paths (the JS engine's library files) are taken from the program's folder.
+            // "outdoor <user profile file>" starts the outdoor scenery, "landing <user profile file>" the landing scenery;
+            // without an argument the editor starts. The settings' relative paths (the JS engine's library files) are taken
+            // from the program's folder.
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             SceneTree tree = new SceneTree();
-            Node main = args.Length > 0 && args[0] == "outdoor" ? BuildOutdoorScene(args.Length > 1 ? args[1] : "user_profile_a.json") : BuildMainScene();
+            string start = args.Length > 0 ? args[0] : "editor", userProfileFileName = args.Length > 1 ? args[1] : "user_profile_a.json";
+            Node main = start == "outdoor" ? BuildOutdoorScene(userProfileFileName) : start == "landing" ? BuildLandingScene(userProfileFileName) : BuildMainScene();
             tree.Root.AddChild(main);
             if (main is CyrilorEditor editor && editor._engineReactor == null)
             {
@@ -93,6 +95,16 @@ namespace RalraDor.GodotClient.Host
             OutdoorSceneryStart outdoor = ResourceLoader.CreateScriptInstance<OutdoorSceneryStart>();
             outdoor.UserProfileFileName = userProfileFileName;
             return outdoor;
+        }
+
+        /// <summary>
+        /// The landing scenery's start (to be added to the root) on a user profile file beside the executable.
+        /// </summary>
+        public static LandingSceneryStart BuildLandingScene(string userProfileFileName)
+        {
+            LandingSceneryStart landing = ResourceLoader.CreateScriptInstance<LandingSceneryStart>();
+            landing.UserProfileFileName = userProfileFileName;
+            return landing;
         }
 
         /// <summary>

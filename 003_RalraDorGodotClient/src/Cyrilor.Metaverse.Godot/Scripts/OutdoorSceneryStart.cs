@@ -84,7 +84,7 @@ public partial class OutdoorSceneryStart : Node3D
         }
     }
 
-    private static GameObject Child(GameObject parent, string name)
+    internal static GameObject Child(GameObject parent, string name)
     {
         GameObject go = new GameObject();
         go.BuildFromGodotNode3D(go, new Node3D { Name = name });
@@ -112,11 +112,14 @@ public partial class OutdoorSceneryStart : Node3D
     {
         base._Notification(what);
         if (what == NotificationWmCloseRequest)
-        {
-            Logger.Info("Application is closing");
-            _engineReactor.Stop();
-            _gameContextInstance.NetworkClient?.Dispose();
-            Logger.FlushAndStop();
-        }
+            Close(_engineReactor, _gameContextInstance);
+    }
+
+    internal static void Close(EngineReactor engineReactor, GameContext gameContextInstance)
+    {
+        Logger.Info("Application is closing");
+        engineReactor.Stop();
+        gameContextInstance.NetworkClient?.Dispose();
+        Logger.FlushAndStop();
     }
 }

@@ -285,6 +285,9 @@ namespace RalraDor.Tests
             Assert.Contains("[PanneauDroiteHBoxContainer] arbre_scene/set_selection_par_chemin [\"Root%2FCrate\"]", editor.Output);
             editor.Type("click Floor[!$!]Crate[!$!] 3,10,0 0,-1,0");
             Assert.Contains("arbre_scene/set_selection_par_chemin [\"Root%2FFloor\"]", editor.Output);
+            // The chair's seat, scaled along the ray, is nearer than the floor in world space, not in the meshes' spaces.
+            editor.Type("click Floor[!$!]Chair[!$!] 2,10,1 0,-1,0");
+            Assert.Contains("arbre_scene/set_selection_par_chemin [\"Root%2FFurniture%2FChair\"]", editor.Output);
 
             SubViewportContainer viewport = editor.Node.GetNode<SubViewportContainer>("SubViewportContainer");
             editor.Node.GetNode("LiveEditorGuiNode/EditorHBoxContainer/RightPanelWidthHSplitContainer").EmitSignal("dragged", 1500);

@@ -305,6 +305,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
                     if (intersectionWasDone)
                     {
                         intersectionPoint = XForm(globalTransform, intersectionPoint); //transofrm the intersection point back to global space (which is world space here)
+                        intersectionDist = intersectionPoint.DistanceTo(rayFrom);
                         if(nearestDistToCam > intersectionDist)
                         {
                             nearestDistToCam = intersectionDist;

@@ -6,7 +6,7 @@ public class DateConverter
 {
     public static DateTime UtcTimeStampStringToUTCDate(string utcTimeStampAsString)
     {
-        Int32 model = Int32.Parse(utcTimeStampAsString);
+        Int64 model = Int64.Parse(utcTimeStampAsString);
 
         DateTime dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc);
         dtDateTime = dtDateTime.AddSeconds(model);
@@ -15,7 +15,7 @@ public class DateConverter
 
     public static string UTCDateToUtcTimeStampAsString(DateTime utcDate)
     {
-        Int32 unixTimestamp = (Int32)(utcDate.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
+        Int64 unixTimestamp = (Int64)(utcDate.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
         return unixTimestamp.ToString();
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -6,6 +7,7 @@ using System.Threading;
 using Godot;
 using RalraDor.GodotClient.Host;
 using RalraDor.Metaverse.CommonLibrary;
+using RalraDor.Metaverse.FakeUnity;
 using RalraDor.Metaverse.FakeUnity.TMPro;
 using RalraDor.Network.CommonLibrary.Serializable;
 using RalraDor.Network.Server;
@@ -56,6 +58,9 @@ namespace RalraDor.Tests
                 tree.Root.AddChild(first);
                 // The first creates the room, becomes its authority and resets its clock as it starts waiting for the attack.
                 RunUntil(() => Clock(first) == "--:--");
+                // a theatre screen's message without parameters is taken
+                first.OutdoorScenery.transform.Find("TheatreScreen").GetComponent<TheatreScreen>().MessageReceived(null,
+                    new WebScreenMessageReceivedEventArgs(new WebScreenMessage { Category = "theatre-screen", Action = "video-finished", Parameters = new List<string>() }));
                 tree.Root.AddChild(second);
                 RunUntil(() => second.OutdoorScenery.GameController?.NetworkController.IsConnected == true);
                 lock (SceneTree.MainLoopLock)

@@ -135,13 +135,21 @@ namespace RalraDor.Tests
             Assert.Equal(BigAirlockController.DoorsOpenState.Open, airlock.OpenState);
             Assert.Equal(3.5f, left.position.z, 0.01);
             Assert.Equal(-3.5f, right.position.z, 0.01);
-            Frames(airlock, 1.5f);
+            // they are kept open for 8 s once they are open
+            Frames(airlock, 7);
             Assert.Equal(BigAirlockController.DoorsOpenState.Open, airlock.OpenState);
             Frames(airlock, 1);
             Assert.Equal(BigAirlockController.DoorsOpenState.Closing, airlock.OpenState);
             Frames(airlock, 5.5f);
             Assert.Equal(BigAirlockController.DoorsOpenState.Closed, airlock.OpenState);
             Assert.Equal(0, left.position.z, 0.01);
+
+            // turned back while opening, they close from where they are
+            airlock.ProcessMessage(new InGameMessage("@/BigAirlock/OpenDoors", "8"));
+            Frames(airlock, 2);
+            airlock.ProcessMessage(new InGameMessage("@/BigAirlock/CloseDoors"));
+            Frames(airlock, 0.1f);
+            Assert.Equal(1.33f, left.position.z, 0.01);
         }
 
         [Fact]
@@ -163,6 +171,22 @@ namespace RalraDor.Tests
             Frames(vortex, 0.7f);
             Assert.Equal(VortexController.VortexOpenState.Closed, vortex.OpenState);
             Assert.Equal(0, vortex.transform.localScale.x, 0.01);
+        }
+
+        [Fact]
+        public void AnInvasionRestartedBeforeTheDronesOfTheLastOneLeftKeepsItsVortexesOpening()
+        {
+            GameObject container = Node("Outdoor");
+            Node("_dronesContainer", container);
+            GameObject vortexes = WithSounds(Node("vortexes", container), "AttackDetectedSirenAudioSource");
+            for (int i = 0; i < 6; i++)
+                WithSounds(Node("Vortex_" + i, vortexes), "OpenAudioSource", "CloseAudioSource").AddComponent<VortexController>().OnAwakeByReactor();
+            var maestro = new OutdoorFlyingDronesChoregraphyMaestro(_gameContext, container, _networkController);
+
+            maestro.ProcessMessage(new InGameMessage("@/FlyingDrones/StopInvasion"));
+            maestro.ProcessMessage(new InGameMessage("@/FlyingDrones/StartInvasion"));
+            maestro.Update(0.1f);
+            Assert.Equal(VortexController.VortexOpenState.Opening, vortexes.transform.Find("Vortex_5").GetComponent<VortexController>().OpenState);
         }
 
         [Fact]
@@ -215,8 +239,9 @@ namespace RalraDor.Tests
             Assert.Equal("2|2|1|2000|500", state);
             var follower = new OutdoorFlyingDronesChoregraphy(_gameContext);
             follower.SetStateFromSerialized("1|0|0|-1|0");
+            follower.SetControlledDrones(drones);
             follower.SetStateFromSerialized(state);
-            Assert.Equal("3|2", follower.GetStateSerialized().Substring(0, 3));
+            Assert.Equal("3|2|1|2000|500", follower.GetStateSerialized());
             // An older state is skipped.
             follower.SetStateFromSerialized("3|1|0|-1|0");
             Assert.Equal("4|2", follower.GetStateSerialized().Substring(0, 3));

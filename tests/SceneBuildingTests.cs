@@ -121,11 +121,36 @@ namespace RalraDor.Tests
             using Scenery scenery = new Scenery();
             var root = scenery.Build(Path.Combine(ExampleFolder, "index.xml"),
                 "<scene><object name='Root'><children><object name='Ghost' import_source='missing.obj' />" +
-                "<object name='Bent' position='1;two;3' /></children></object></scene>");
+                "<object name='Bent' position='1;two;3' />" +
+                "<object name='Odd' import_source='models/box.obj' texture_color='httpx://host/odd.png' />" +
+                "<object name='Crate' import_source='models/box.obj' texture_color='textures/crate.png' /></children></object></scene>");
 
             Assert.Collection(scenery.Builder.GetErrors(), e => Assert.Contains("'Ghost'", e), e => Assert.Contains("'Bent'", e));
             Assert.Empty(root.Find("Ghost").ChildrenTransforms);
             Near(0, root.Find("Bent").localPosition.x);
+            // a texture URL of an unknown scheme fails alone: the next texture is still downloaded
+            Assert.Null(AlbedoTexture(root.Find("Odd/Box")));
+            Assert.NotNull(AlbedoTexture(root.Find("Crate/Box")));
+        }
+
+        [Fact]
+        public void APhysicsBoxTakesTheSizeOfItsMeshTimesTheScaleOfItsObject()
+        {
+            // a box 2 wide, 2 high and 1 deep: its longest edges are shorter than the diagonal of its smallest faces
+            string obj = Path.Combine(Path.GetTempPath(), "block-" + Guid.NewGuid().ToString("N") + ".obj");
+            File.WriteAllText(obj, "o rb-box_Block\nv 0 0 0\nv 2 0 0\nv 2 0 1\nv 0 0 1\nv 0 2 0\nv 2 2 0\nv 2 2 1\nv 0 2 1\n" +
+                "f 1 2 3 4\nf 8 7 6 5\nf 1 5 6 2\nf 2 6 7 3\nf 3 7 8 4\nf 4 8 5 1\n");
+            using Scenery scenery = new Scenery();
+            var root = scenery.Build(Path.Combine(ExampleFolder, "index.xml"),
+                $"<scene><object name='Root'><children><object name='Block' import_source='{obj}' scale='1;3;1' rigidbody_type='static' /></children></object></scene>");
+            File.Delete(obj);
+
+            // the box's half size, turned as the box is turned, is half the scaled block's along each axis
+            var box = root.Find("Block/auto_physics_rb-box_Block");
+            var halfSize = box.localRotation * box.GetComponent<BBoxShape>().LocalScaling;
+            Near(1, Math.Abs(halfSize.x));
+            Near(3, Math.Abs(halfSize.y));
+            Near(0.5f, Math.Abs(halfSize.z));
         }
 
         [Fact]
@@ -158,6 +183,7 @@ namespace RalraDor.Tests
             Assert.Equal("/home/u/a.obj", PathBuilder.GetAbsoluteUrl("./a.obj", "/home/u/scene.xml"));
             Assert.Equal("./objs/o.xml", PathBuilder.GetRelativeUrlFromAbsoluteWithReference("http://h/d/objs/o.xml", "http://h/d/scene.xml"));
             Assert.Equal("../e/o.xml", PathBuilder.GetRelativeUrlFromAbsoluteWithReference("/home/u/e/o.xml", "/home/u/d/scene.xml"));
+            Assert.Equal(".", PathBuilder.GetRelativeUrlFromAbsoluteWithReference("/home/u/d", "/home/u/d/scene.xml"));
         }
 
         [Fact]

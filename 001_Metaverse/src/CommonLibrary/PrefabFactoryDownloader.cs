@@ -64,7 +64,14 @@ namespace RalraDor.Metaverse.CommonLibrary
                         InThreadDownloadTask firstTask = _downloadTasks.Values.First();
                         if (!firstTask.IsStarted)
                         {
-                            DownloadInThread(firstTask);
+                            try
+                            {
+                                DownloadInThread(firstTask);
+                            }
+                            finally
+                            {
+                                firstTask.IsFinished = true;
+                            }
                         }
                     }
                 }

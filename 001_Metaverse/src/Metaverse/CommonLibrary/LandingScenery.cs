@@ -166,7 +166,7 @@ namespace RalraDor.Metaverse.CommonLibrary
 
         public void OnUpdateByReactor() {
             Update();
-            _gameContextInstance.Update();
+            _gameContextInstance?.Update();
         }
 
         public void OnFixedUpdateByReactor() {

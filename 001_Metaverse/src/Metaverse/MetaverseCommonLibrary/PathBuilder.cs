@@ -133,7 +133,7 @@ namespace RalraDor.Metaverse.CommonLibrary
 
             StringBuilder sb = new StringBuilder();
             bool first = true;
-            if (relativeParts[0] != ".." && relativeParts[0] != ".")
+            if (relativeParts.Count == 0 || (relativeParts[0] != ".." && relativeParts[0] != "."))
             {
                 first = false;
                 sb.Append(".");

@@ -91,7 +91,7 @@ namespace RalraDor.Metaverse.CommonLibrary
                                     {
                                         Vector3 position = openedVortexes[i].GetPosition() - openedVortexes[i].GetDirectionVector() * 0.5f;
                                         Vector3 direction = openedVortexes[i].GetDirectionVector();
-                                        string droneId = (new List<char>() { 'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'J', 'K', 'L', 'M', 'N', 'O', 'P' })[_flyingDrones.Count].ToString();
+                                        string droneId = (new List<char>() { 'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'J', 'K', 'L', 'M', 'N', 'O', 'P' }).First(letter => !_flyingDrones.ContainsKey(letter.ToString())).ToString();
 
                                         if (_attackInProgress)
                                         {
@@ -232,6 +232,7 @@ namespace RalraDor.Metaverse.CommonLibrary
                 _attackDetectedSirenAudioSource.Play();
                 _attackInProgress = true;
                 _isCreatingDrones = true;
+                _isWaitingForDronesToLeave = false;
 
                 _vortexes[0].Open();
                 _vortexes[1].Open();

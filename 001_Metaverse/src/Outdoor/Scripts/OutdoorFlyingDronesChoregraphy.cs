@@ -169,13 +169,15 @@ public class OutdoorFlyingDronesChoregraphy
 
             // ... OR MADE A STEP FORWARD
             int stepIdx = Int32.Parse(splittedSerializedState[2]);
-            if (_currentStepIdx > receiedStateId ||
+            if (_currentStepIdx < stepIdx ||
                 (_currentStepIdx == _steps.Count - 1 && stepIdx == 0)) // Accept full choregraphy reset for client rewind chorepgraphy
             {
+                _currentStepIdx = stepIdx;
+                SetNewGoalToDrones();
                 _currentStepDurationMs =  float.Parse(splittedSerializedState[3], CultureInfo.InvariantCulture);
                 _currentStepProgressMs =  float.Parse(splittedSerializedState[4], CultureInfo.InvariantCulture);
             }
-            else if (_currentStepIdx == receiedStateId)
+            else if (_currentStepIdx == stepIdx)
             {
                 _currentStepDurationMs =  float.Parse(splittedSerializedState[3], CultureInfo.InvariantCulture);
 

@@ -144,11 +144,14 @@ namespace RalraDor.Metaverse.CommonLibrary
             go.transform.localPosition = info.Position;
             ApplyRotation(go, info);
 
+            // Each side of the box is scaled by the owner's scale along that side, once the box is rotated
+            Vector3 ownerScale = ownerGo.transform.lossyScale;
+            Func<Vector3, float> scaleAlong = side => { Vector3 s = go.transform.localRotation * side; return Vector3.Distance(Vector3.zero, new Vector3(s.x * ownerScale.x, s.y * ownerScale.y, s.z * ownerScale.z)); };
             BBoxShape bBoxShape = go.gameObject.AddComponent<BBoxShape>();
             bBoxShape.LocalScaling = new Vector3(
-                (info.Width * ownerGo.transform.lossyScale.x),
-                (info.Height * ownerGo.transform.lossyScale.z),
-                (info.Depth * ownerGo.transform.lossyScale.y))
+                (info.Width * scaleAlong(Vector3.right)),
+                (info.Height * scaleAlong(Vector3.up)),
+                (info.Depth * scaleAlong(new Vector3(0f, 0f, 1f))))
                 / 2;
             return bBoxShape;
         }
@@ -286,6 +289,10 @@ namespace RalraDor.Metaverse.CommonLibrary
             // Descartarmos las 3 longitudes mayores al vertice de referencia, estas corresponden al alto, profundidad, y grosor de al caja,
             // pero como desconocemos cuales son sus valores exactos partimos de que la más larga de ellas es la longitud de la caja
             int farestVertexIndex = distancesFromReferenceVertexToOthers[3].Item1;
+            // ... unless that 4th one is the diagonal of a face, the sum of 2 of the shorter ones: then it is the 5th one
+            List<Vector3> shorterOnes = distancesFromReferenceVertexToOthers.Skip(4).Select(t => vertices[t.Item1] - rotationPivotPoint).ToList();
+            if (shorterOnes.Any(a => shorterOnes.Any(b => Vector3.Distance(vertices[farestVertexIndex] - rotationPivotPoint, a + b) < 0.001)))
+                farestVertexIndex = distancesFromReferenceVertexToOthers[4].Item1;
 
             // Hay dos casos en los que la tercera longitud más larga no es necesariamente la longitud de la caja.
             // En unity la longitud de las partes centrales de las caras de los cilindros se consideran unidas, y no segmentadas

@@ -353,7 +353,7 @@ namespace RalraDor.Metaverse.CommonLibrary.CyrilorGames.Interpreter
         public void OnUpdateByReactor()
         {
             Update();
-            _gameContextInstance.Update();
+            _gameContextInstance?.Update();
         }
 
         /// <summary>

@@ -74,7 +74,7 @@ public class OutdoorFlyingDronesMusicControlled : IMessageConsumer
 
   private void TheatreScreen_onMessageReceived(object sender, WebScreenMessageReceivedEventArgs args)
   {
-    Logger.Debug("MusicControlled received a message: {0} => {1} => {2}", args.Message.Category, args.Message.Action, args.Message.Parameters.Aggregate((i, j) => i + ";" + j));
+    Logger.Debug("MusicControlled received a message: {0} => {1} => {2}", args.Message.Category, args.Message.Action, string.Join(";", args.Message.Parameters));
 
     if (args.Message.Category == "theatre-screen" && args.Message.Action == "frequency-peak")
     {

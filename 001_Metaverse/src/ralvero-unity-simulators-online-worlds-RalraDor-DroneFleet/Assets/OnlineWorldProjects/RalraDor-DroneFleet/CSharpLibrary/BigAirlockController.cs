@@ -73,6 +73,9 @@ public class BigAirlockController : MonoBehaviour, IEngineReactorBehaviour, IMes
 
     public void Open(float keepOpenForDelay)
     {
+        // turned back while closing, the doors open from where they are
+        if (OpenState == DoorsOpenState.Closing)
+            _openOrClosingProgress = 1.0f - _openOrClosingProgress;
         OpenState = DoorsOpenState.Opening;
         _closeCountdown = keepOpenForDelay;
         _autoClosePending = true;
@@ -81,6 +84,9 @@ public class BigAirlockController : MonoBehaviour, IEngineReactorBehaviour, IMes
 
     public void Close()
     {
+        // turned back while opening, the doors close from where they are
+        if (OpenState == DoorsOpenState.Opening)
+            _openOrClosingProgress = 1.0f - _openOrClosingProgress;
         OpenState = DoorsOpenState.Closing;
         _autoClosePending = false;
         _openDoorAlarmAudioSource.Stop();
@@ -95,7 +101,8 @@ public class BigAirlockController : MonoBehaviour, IEngineReactorBehaviour, IMes
 
     private void Update()
     {
-        if (_autoClosePending)
+        // the doors are kept open for the delay once they are open
+        if (_autoClosePending && OpenState == DoorsOpenState.Open)
         {
             _closeCountdown -= Time.deltaTime;
             if (_closeCountdown < 0)

@@ -9,6 +9,7 @@ using RalraDor.GodotClient.Host;
 using RalraDor.Metaverse.CommonLibrary;
 using RalraDor.Metaverse.FakeUnity;
 using RalraDor.Metaverse.FakeUnity.TMPro;
+using RalraDor.Network.CommonLibrary;
 using RalraDor.Network.CommonLibrary.Serializable;
 using RalraDor.Network.Server;
 using Xunit;
@@ -77,6 +78,18 @@ namespace RalraDor.Tests
                 first._engineReactor?.Stop();
                 second._engineReactor?.Stop();
             }
+        }
+
+        [Fact]
+        public void AResetGameContextConnectsAgainAndClosesItsPreviousConnection()
+        {
+            UserInfo.ProfileFilePath = Path.Combine(AppContext.BaseDirectory, "user_profile_a.json");
+            var context = new GameContext();
+            NetworkClient previous = context.NetworkClient;
+            context.Reset();
+            Assert.NotSame(previous, context.NetworkClient);
+            Assert.ThrowsAny<Exception>(() => previous.SendMessage("MY_INFO=PlayerA", true));
+            context.NetworkClient.Dispose();
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Reflection;
 using Godot;
 using RalraDor.Metaverse;
 using RalraDor.Metaverse.CommonLibrary;
+using RalraDor.Metaverse.CommonLibrary.CyrilorGames.Interpreter;
 using RalraDor.Metaverse.CommonLibrary.Outdoor;
 using RalraDor.Metaverse.FakeUnity;
 using RalraDor.Metaverse.FakeUnity.BulletUnity;
@@ -117,6 +118,14 @@ namespace RalraDor.Tests
             router.RouteMessage(new InGameMessage("@/Orchestrator/EnterState§AttackInProgress"));
             follower.Update(100);
             Assert.Equal(new[] { "routed @/BigAirlock/CloseDoors", "routed @/FlyingDrones/StartInvasion" }, TakeLog());
+        }
+
+        [Fact]
+        public void TheLandingAndInterpreterSceneriesSkipTheReactorsUpdatesUntilTheyAreInitialized()
+        {
+            GameObject scenery = Node("Scenery");
+            scenery.AddComponent<LandingScenery>().OnUpdateByReactor();
+            scenery.AddComponent<InterpreterScenery>().OnUpdateByReactor();
         }
 
         [Fact]

@@ -172,6 +172,12 @@ namespace RalraDor.Tests
             Assert.Empty(scenery.Builder.GetErrors());
             Assert.NotNull(root.Find("Furniture/Chair/ChairRoot/Seat"));
             Assert.NotNull(AlbedoTexture(root.Find("Crate/Box")));
+
+            // the same template id declared on another file takes that file
+            File.WriteAllText(Path.Combine(folder, "templates", "stool.xml"), "<scene><object name='StoolRoot' /></scene>");
+            root = scenery.Build(Path.Combine(folder, "other.xml"), "<scene><templates><template id='tpl_chair' src='templates/stool.xml' /></templates>" +
+                "<object name='Root'><children><object name='Seat' from_template='tpl_chair' /></children></object></scene>");
+            Assert.NotNull(root.Find("Seat/StoolRoot"));
             Directory.Delete(folder, true);
         }
 
@@ -202,6 +208,11 @@ namespace RalraDor.Tests
             Assert.Equal(TextureFormat.ETC2_RGBA8, content.TextureFormat);
             Assert.Equal((2, 2, 2), (content.Width, content.Height, content.MipMapCount));
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, content.ImagesBytes.Skip(16));
+
+            // an ASTC texture: its internal format is the ASTC block's, its base format RGBA
+            file.RemoveRange(28, 4);
+            file.InsertRange(28, BitConverter.GetBytes(0x93B0u));
+            Assert.Equal(TextureFormat.ASTC_4x4, KtxTextureExtractor.ExtractFromBytes(file.ToArray()).TextureFormat);
         }
     }
 }

@@ -75,6 +75,8 @@ namespace RalraDor.Tests
                 Assert.Equal(firstController.CurrentZoneId, secondController.CurrentZoneId);
                 Assert.Equal(new[] { "UDP_REGISTER", "CREATE_ROOM=I-x", "JOIN_ROOM=x", "MY_INFO=Player1" }, ((RecordingClient)second.NetworkClient).Sent);
 
+                // asked again for the room it is in, the first stays connected
+                firstController.ConnectToRoomCreateOrJoin("x");
                 string hello = new InGameMessage("@/Test/Hello", "from the first").RawMessage;
                 firstController.SendMessage(hello);
                 PumpUntil(() => received.Contains(hello), second);

@@ -206,7 +206,9 @@ namespace RalraDor.Metaverse.CommonLibrary
 
         private void BuildTemplate(string templateId, GameObject go, string sourceUrl, Dictionary<string, string> templates, List<string> errors)
         {
-            if (!_cache.TryGetTransientTemplate(templateId, out string templateText, out string templateUrl))
+            // a template cached under the same id but from another file than the one declared here is read again
+            if (!_cache.TryGetTransientTemplate(templateId, out string templateText, out string templateUrl)
+                || (templates.TryGetValue(templateId, out string declaredSrc) && PathBuilder.GetAbsoluteUrl(declaredSrc, sourceUrl) != templateUrl))
             {
                 if (!templates.TryGetValue(templateId, out string src))
                 {

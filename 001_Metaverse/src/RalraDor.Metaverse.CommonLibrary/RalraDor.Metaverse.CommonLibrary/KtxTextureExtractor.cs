@@ -52,11 +52,12 @@ namespace RalraDor.Metaverse.CommonLibrary
             TextureFormat textureFormat = TextureFormat.ETC2_RGB;
             if (glBaseInternalFormat == 0x1908)
                 textureFormat = TextureFormat.ETC2_RGBA8;
-            else if (glBaseInternalFormat == 0x93B0)
+            // a compressed texture's internal format tells its ASTC block size, its base format is RGBA
+            if (glInternalFormat == 0x93B0 || glBaseInternalFormat == 0x93B0)
                 textureFormat = TextureFormat.ASTC_4x4;
-            else if (glBaseInternalFormat == 0x93B4)
+            else if (glInternalFormat == 0x93B4 || glBaseInternalFormat == 0x93B4)
                 textureFormat = TextureFormat.ASTC_6x6;
-            else if (glBaseInternalFormat == 0x93B7)
+            else if (glInternalFormat == 0x93B7 || glBaseInternalFormat == 0x93B7)
                 textureFormat = TextureFormat.ASTC_8x8;
 
             // Todos nuestros KTX generados por console no deberian contener datos de header custom

@@ -45,12 +45,12 @@ public class SceneryNetworkController
     {
         Logger.Debug($"SceneryNetworkController [{_gameControllerClassName}] enter ConnectToRoomCreateOrJoin {roomName}");
 
-        IsConnected = false;
-
         _gameContextInstance.NetworkClient.IncomingNetworkMessageEvent = OnNetworkMessageEvent;
 
         if (String.IsNullOrEmpty(this.CurrentZoneId) || _gameContextInstance.NetworkClient.CurrentZoneId != this.CurrentZoneId)
         {
+            IsConnected = false;
+
             Logger.Debug($"SceneryNetworkController [{_gameControllerClassName}] Try to create room {roomName} (with auto-join)");
 
             try

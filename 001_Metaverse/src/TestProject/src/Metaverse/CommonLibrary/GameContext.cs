@@ -87,6 +87,7 @@ namespace RalraDor.Metaverse.CommonLibrary
         
         public void Reset()
         {
+            this.NetworkClient?.Dispose();
             LoadUserProfileAndConnectToServer();
         }
 

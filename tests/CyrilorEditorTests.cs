@@ -126,6 +126,13 @@ namespace RalraDor.Tests
         /// </summary>
         private static string Esc(string json) => json.Replace("\"", "\\\"");
 
+        [Fact]
+        public void AClickLineWithoutTwoVectorsOfThreeNumbersIsNotUnderstoodAndTheInputGoesOn()
+        {
+            foreach (string line in new[] { "click Floor[!$!] 2,10 0,-1,0", "click Floor[!$!] 2,ten,1 0,-1,0", "click Floor[!$!] 2,10,1  0,-1,0" })
+                Program.Type(new Node(), line);
+        }
+
         [V8Fact]
         public void StartShowsTheLoginPageThenTheLoginLoadsThePanelsAndTheVersionGoesToEveryView()
         {
@@ -214,7 +221,7 @@ namespace RalraDor.Tests
 
             Assert.Contains("[PanneauDroiteHBoxContainer] arbre_scene/ajoute_item [\"Root\",\"Nouveau%20groupe_", editor.Output);
             string import = editor.Until("\"import\"]");
-            string name = import.Substring(import.IndexOf("obj_12_"), 13);
+            string name = import.Substring(import.IndexOf("obj_12_"), 16);
             Assert.Contains("arbre_scene/set_selection_par_chemin [\"Root%2F" + name + "\"]", editor.Output);
             Assert.StartsWith("Nouveau groupe_", editor.Object("").GetChildren()[3].Name.ToString());
             Assert.NotNull(editor.Object(name + "/ChairRoot/Seat"));

@@ -121,11 +121,9 @@ namespace RalraDor.GodotClient.Host
                     editor.GetTree().Quit();
                 }).CallDeferred();
             }
-            else if (words[0] == "click" && words.Length >= 4)
+            else if (words[0] == "click" && words.Length >= 4 && ParseVector(words[words.Length - 2]) is Vector3 rayFrom && ParseVector(words[words.Length - 1]) is Vector3 rayDirection)
             {
                 string ids = string.Join(" ", words, 1, words.Length - 3);
-                Vector3 rayFrom = ParseVector(words[words.Length - 2]);
-                Vector3 rayDirection = ParseVector(words[words.Length - 1]);
                 Callable.From(() => editor.GetNode("SubViewportContainer").EmitSignal("objects_clicked", ids, rayFrom, rayDirection)).CallDeferred();
             }
             else if (WebViewPaths.TryGetValue(words[0], out string path))
@@ -151,10 +149,16 @@ namespace RalraDor.GodotClient.Host
             return Add(Add(container, "MarginContainer", new MarginContainer()), "PanelContainer", new PanelContainer());
         }
 
-        private static Vector3 ParseVector(string text)
+        /// <summary>
+        /// The vector written x,y,z, or null when the text is not three numbers.
+        /// </summary>
+        private static Vector3? ParseVector(string text)
         {
             string[] xyz = text.Split(',');
-            return new Vector3(float.Parse(xyz[0], CultureInfo.InvariantCulture), float.Parse(xyz[1], CultureInfo.InvariantCulture), float.Parse(xyz[2], CultureInfo.InvariantCulture));
+            if (xyz.Length == 3 && float.TryParse(xyz[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float x) &&
+                float.TryParse(xyz[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float y) && float.TryParse(xyz[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float z))
+                return new Vector3(x, y, z);
+            return null;
         }
     }
 }

@@ -534,11 +534,11 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
     }
 
     /// <summary>
-    /// Generates an unique name from base name with a time suffix ("_HHmmss")
+    /// Generates an unique name from base name with a time suffix ("_HHmmssfff")
     /// </summary>
     private string GetUniqueObjectName(string basename)
     {
-        return basename + DateTime.Now.ToString("_HHmmss");
+        return basename + DateTime.Now.ToString("_HHmmssfff");
     }
 
     private string GetPathToGameObject(GameObject go)
@@ -704,7 +704,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
         float screenCoefficientPourTextI = 1; //a multiplier a apporter vus qu'on ne peut pas modifier les dpis de l'ecran courant avec DisplayServer
         if (screenDpi > 96)
         {
-            screenCoefficientPourTextI = (screenDpi / 96);
+            screenCoefficientPourTextI = (screenDpi / 96f);
         }
 
         _panneauBasWebView.SetDpiRatio(screenCoefficientPourTextI);
@@ -827,7 +827,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
         float screenCoefficientPourTextI = 1; //a multiplier a apporter vus qu'on ne peut pas modifier les dpis de l'ecran courant avec DisplayServer                                  
         if (screenDpi > 96)
         {
-            screenCoefficientPourTextI = (screenDpi / 96);
+            screenCoefficientPourTextI = (screenDpi / 96f);
         }
 
         if (screenCoefficientPourTextI != 1)
@@ -853,7 +853,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
         float screenCoefficientPourTextI = 1; //a multiplier a apporter vus qu'on ne peut pas modifier les dpis de l'ecran courant avec DisplayServer                                  
         if (screenDpi > 96)
         {
-            screenCoefficientPourTextI = (screenDpi / 96);
+            screenCoefficientPourTextI = (screenDpi / 96f);
         }
 
         if (screenCoefficientPourTextI != 1)

@@ -226,8 +226,8 @@ namespace RalraDor.Tests
             for (int formation = 0; formation < 3; formation++)
             {
                 var choregraphy = new OutdoorFlyingDronesChoregraphy(_gameContext);
-                choregraphy.SetStateFromSerialized("1|" + formation + "|0|-1|0");
                 choregraphy.SetControlledDrones(drones);
+                choregraphy.SetStateFromSerialized("1|" + formation + "|0|-1|0");
                 Assert.Equal(16, choregraphy.GetRequiredDronesCount());
                 var steps = new List<string>();
                 for (int i = 0; i < 9; i++)
@@ -240,15 +240,15 @@ namespace RalraDor.Tests
             }
 
             var leader = new OutdoorFlyingDronesChoregraphy(_gameContext);
-            leader.SetStateFromSerialized("1|2|0|-1|0");
             leader.SetControlledDrones(drones);
+            leader.SetStateFromSerialized("1|2|0|-1|0");
             leader.Update(2.5f);
             leader.Update(0.5f);
             string state = leader.GetStateSerialized();
             Assert.Equal("2|2|1|2000|500", state);
             var follower = new OutdoorFlyingDronesChoregraphy(_gameContext);
-            follower.SetStateFromSerialized("1|0|0|-1|0");
             follower.SetControlledDrones(drones);
+            follower.SetStateFromSerialized("1|0|0|-1|0");
             follower.SetStateFromSerialized(state);
             Assert.Equal("3|2|1|2000|500", follower.GetStateSerialized());
             // An older state is skipped.

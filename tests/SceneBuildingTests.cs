@@ -118,17 +118,22 @@ namespace RalraDor.Tests
         [Fact]
         public void AMissingObjFileAndAMalformedValueAreReportedAndTheBuildFinishes()
         {
+            string torn = Path.Combine(Path.GetTempPath(), "torn-" + Guid.NewGuid().ToString("N") + ".png");
+            File.WriteAllBytes(torn, File.ReadAllBytes(Path.Combine(ExampleFolder, "textures", "crate.png")).Take(50).ToArray());
             using Scenery scenery = new Scenery();
             var root = scenery.Build(Path.Combine(ExampleFolder, "index.xml"),
                 "<scene><object name='Root'><children><object name='Ghost' import_source='missing.obj' />" +
+                $"<object name='Torn' import_source='models/box.obj' texture_color='{torn}' />" +
                 "<object name='Bent' position='1;two;3' />" +
                 "<object name='Odd' import_source='models/box.obj' texture_color='httpx://host/odd.png' />" +
                 "<object name='Crate' import_source='models/box.obj' texture_color='textures/crate.png' /></children></object></scene>");
+            File.Delete(torn);
 
             Assert.Collection(scenery.Builder.GetErrors(), e => Assert.Contains("'Ghost'", e), e => Assert.Contains("'Bent'", e));
             Assert.Empty(root.Find("Ghost").ChildrenTransforms);
             Near(0, root.Find("Bent").localPosition.x);
-            // a texture URL of an unknown scheme fails alone: the next texture is still downloaded
+            // a truncated PNG and a texture URL of an unknown scheme fail alone: the next texture is still downloaded
+            Assert.Null(AlbedoTexture(root.Find("Torn/Box")));
             Assert.Null(AlbedoTexture(root.Find("Odd/Box")));
             Assert.NotNull(AlbedoTexture(root.Find("Crate/Box")));
         }

@@ -252,6 +252,7 @@ namespace RalraDor.Metaverse.CommonLibrary
                     {
                         if (exception.Response is HttpWebResponse errorResponse && errorResponse.StatusCode == HttpStatusCode.NotModified)
                         {
+                            errorResponse.Close();
                             downloadTask.NotModified = true;
                         }
                         else
@@ -275,8 +276,10 @@ namespace RalraDor.Metaverse.CommonLibrary
                 {
                     if (((HttpWebResponse)webResponse).StatusCode != HttpStatusCode.OK)
                     {
-                        downloadTask.IsFinished = true;
                         Logger.Warning("Cannot download file '{0}'. The server reported the error : (Status:{1}) {2}", downloadTask.AbsoluteUrl, ((HttpWebResponse)webResponse).StatusCode.ToString(), ((HttpWebResponse)webResponse).StatusDescription);
+                        webResponse.Close();
+                        downloadTask.IsFinished = true;
+                        return;
                     }
                     downloadTask.ServerLastModified = ((HttpWebResponse)webResponse).LastModified;
                 }
@@ -348,8 +351,9 @@ namespace RalraDor.Metaverse.CommonLibrary
                     }
                     if (!triedFallbackLoadFromCache)
                     {
-                        if ((absoluteUrl.ToLower().StartsWith("http://") || absoluteUrl.ToLower().StartsWith("https://")) && ((HttpWebResponse)ex.Response).StatusCode == HttpStatusCode.NotModified)
+                        if ((absoluteUrl.ToLower().StartsWith("http://") || absoluteUrl.ToLower().StartsWith("https://")) && ex.Response is HttpWebResponse errorResponse && errorResponse.StatusCode == HttpStatusCode.NotModified)
                         {
+                            errorResponse.Close();
                             fileNotModified = true;
                         }
                         else
@@ -368,6 +372,7 @@ namespace RalraDor.Metaverse.CommonLibrary
                     {
                         if (((HttpWebResponse)webResponse).StatusCode != HttpStatusCode.OK)
                         {
+                            webResponse.Close();
                             throw new Exception(string.Format("PrefabFactoryXML: Error downloading a dependency '{0}' : {1}", absoluteUrl, ((HttpWebResponse)webResponse).StatusDescription));
                         }
                         fileLastModifiedOnServer = ((HttpWebResponse)webResponse).LastModified;

@@ -72,6 +72,7 @@ public class InterpreterSimulatedPlayerIA : MonoBehaviour, IEngineReactorBehavio
         if (_countDownToNextStatusDump < 0)
         {
             _countDownToNextStatusDump = 10;
+            StatusDump();
         }
     }
 

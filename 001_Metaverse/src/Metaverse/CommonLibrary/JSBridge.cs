@@ -60,7 +60,7 @@ namespace RalraDor.Metaverse.CommonLibrary
             {
                 // instanciate-go   // parameters: prefabName, parentGOpath, childName, position
                 try{
-                    Transform parent = FindGameObjectByNamedPath(message.Parameters[1]).transform;
+                    Transform parent = FindGameObjectByNamedPath(message.Parameters[1])?.transform;
                     
                     if(parent == null){
                         throw new Exception("Cannot find the parent object "+message.Parameters[1]+" to instanciate the new child "+message.Parameters[2]);
@@ -225,9 +225,10 @@ namespace RalraDor.Metaverse.CommonLibrary
                 foreach (KeyValuePair<string, GameObject> kero in _watchedGO)
                 {
                     try{
+                        string serializedPosition = SerializeVector3(kero.Value.transform.position);
                         sb.Append(kero.Key);
                         sb.Append("=");
-                        sb.Append(SerializeVector3(kero.Value.transform.position));
+                        sb.Append(serializedPosition);
                         sb.Append("--");
                     }catch(Exception ex)
                     {

@@ -41,6 +41,7 @@ namespace RalraDor.Metaverse.CommonLibrary
         public void ClearTransientCaches()
         {
             _transientTemplatesCache = new Dictionary<string, Tuple<string, string>>();
+            _transientTexturesCache = new Dictionary<string, Texture2D>();
             _diskFilesConsideredTransient = new List<string>();
         }
 

@@ -58,7 +58,7 @@ public class OutdoorFlyingDronesChoregraphy
     private void InitChoregraphyByIdx(int idx)
     {   
         _runningChoregraphy = idx;
-        _currentStepIdx = 0;
+        _currentStepIdx = -1; // Before step 0: the first update starts it
         _currentStepDurationMs = -1f; // Current step duration
         _currentStepProgressMs = 0f; // Current step progress state machine
 

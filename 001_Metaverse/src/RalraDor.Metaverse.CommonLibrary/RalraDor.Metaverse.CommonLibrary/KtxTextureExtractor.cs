@@ -68,7 +68,7 @@ namespace RalraDor.Metaverse.CommonLibrary
             int startOfKeyAndValueData = 4 * 16;
             int imageOffset = startOfKeyAndValueData;
             int totalBufferSize = 0;
-            for (int mipmapIndex = 0; mipmapIndex <= numberOfMipmapLevels - 1; mipmapIndex++)
+            for (int mipmapIndex = 0; mipmapIndex < Math.Max(numberOfMipmapLevels, 1u); mipmapIndex++)
             {
                 if (imageOffset > fileBytes.Length - 4)
                     throw new Exception("KTX file is truncated");
@@ -93,7 +93,7 @@ namespace RalraDor.Metaverse.CommonLibrary
             imageOffset = startOfKeyAndValueData;
             byte[] imageContent = new byte[totalBufferSize];
             int imagePosition = 0;
-            for (int mipmapIndex = 0; mipmapIndex <= numberOfMipmapLevels - 1; mipmapIndex++)
+            for (int mipmapIndex = 0; mipmapIndex < Math.Max(numberOfMipmapLevels, 1u); mipmapIndex++)
             {
                 uint imageSize = BitConverter.ToUInt32(fileBytes, imageOffset);
                 int imageDataStartPosition = imageOffset + 4;

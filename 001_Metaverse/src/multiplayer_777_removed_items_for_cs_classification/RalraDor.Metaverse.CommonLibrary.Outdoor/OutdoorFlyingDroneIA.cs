@@ -333,7 +333,7 @@ namespace RalraDor.Metaverse.CommonLibrary.Outdoor
         public void CountHit()
         {
             _gotHitCount++;
-            if (_gotHitCount >= _destroyAfterHitCount)
+            if (_gotHitCount >= _destroyAfterHitCount && !_isCrashing)
             {
                 DoCrash();
             }
@@ -390,7 +390,7 @@ namespace RalraDor.Metaverse.CommonLibrary.Outdoor
                     _canonIntitalRotationStored = true;
                     _intitialRotuleCanonRotation = _rotuleCanonGO.transform.rotation;
                     _canonAzimuthRotationInDegrees = _gameContextInstance.RandomGenerator.Next(1, 360);
-                    _canonAltitudeCurrentMove = _gameContextInstance.RandomGenerator.Next(30, 55);
+                    _canonAltitudeRotationInDegrees = _gameContextInstance.RandomGenerator.Next(30, 55);
                 }
 
                 if (!_hasDetectedTarget)

@@ -35,7 +35,16 @@ namespace RalraDor.Metaverse.FakeUnity
         /// </summary>
         public bool LoadImage(byte[] data)
         {
-            global::Godot.Image image = DecodePng(data);
+            global::Godot.Image image;
+            try
+            {
+                image = DecodePng(data);
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException || e is ArgumentException || e is IOException || e is InvalidDataException || e is OverflowException)
+            {
+                // a truncated or damaged PNG: a chunk or the compressed pixels end too soon or are not what they say
+                image = null;
+            }
             if (image == null)
             {
                 return false;
@@ -59,6 +68,10 @@ namespace RalraDor.Metaverse.FakeUnity
             for (int offset = 8; offset + 8 <= data.Length;)
             {
                 int length = ReadBigEndian(data, offset);
+                if (length < 0)
+                {
+                    return null;
+                }
                 string type = System.Text.Encoding.ASCII.GetString(data, offset + 4, 4);
                 int start = offset + 8;
                 if (type == "IHDR")

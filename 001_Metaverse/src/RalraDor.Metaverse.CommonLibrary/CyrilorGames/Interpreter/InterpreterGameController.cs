@@ -288,7 +288,7 @@ namespace RalraDor.Metaverse.CommonLibrary.CyrilorGames.Interpreter
                 // Note: As a side note, calling the GetResponse method may block executions as it waits for a server's answer
 
                 // Dispatch the HTTP request and get the request source XML string
-                var httpResponse = request.GetResponse();
+                using var httpResponse = request.GetResponse();
 
                 if (url.ToLower().StartsWith("http://") || url.ToLower().StartsWith("https://"))
                 {

@@ -44,10 +44,11 @@ namespace RalraDor.Metaverse.FakeUnity.JSScriptEngine
             V8RuntimeConstraints constraints = new V8RuntimeConstraints();
             constraints.MaxOldSpaceSize = 2048;
 
-            var runtime = new V8Runtime();
+            var runtime = new V8Runtime(constraints);
             runtime.MaxHeapSize = (UIntPtr)(1UL << 30);
 
             // Default engine
+            _v8Engine.Dispose();
             _v8Engine = runtime.CreateScriptEngine(V8ScriptEngineFlags.EnableTaskPromiseConversion);
 
             _hostMethods = new HostMethods(this);

@@ -33,7 +33,10 @@ namespace RalraDor.Metaverse.CommonLibrary
         {
             if (!File.Exists(CustomConfigFilePath))
                 return;
-            CustomConfigSerializable customConfig = JsonConvert.DeserializeObject<CustomConfigSerializable>(File.ReadAllText(CustomConfigFilePath));
+            // the fields the file leaves out keep their values
+            CustomConfigSerializable customConfig = new CustomConfigSerializable { AsyncNetworkServerIP = AsyncNetworkServerIP, AsyncNetworkServerTcpPort = AsyncNetworkServerTcpPort,
+                AsyncNetworkServerUdpPort = AsyncNetworkServerUdpPort, NtpServerHostname = NtpServerHostname, PresenceUrl = PresenceUrl };
+            JsonConvert.PopulateObject(File.ReadAllText(CustomConfigFilePath), customConfig);
             AsyncNetworkServerIP = customConfig.AsyncNetworkServerIP;
             AsyncNetworkServerTcpPort = customConfig.AsyncNetworkServerTcpPort;
             AsyncNetworkServerUdpPort = customConfig.AsyncNetworkServerUdpPort;

@@ -63,7 +63,7 @@ namespace RalraDor.Metaverse.CommonLibrary
             get { return _tailleText; }
             set
             {
-                _tailleText = (value.ToLower() == "small" || value.ToLower() == "medium" || value.ToLower() == "large") ? value : "medium";
+                _tailleText = (value.ToLower() == "small" || value.ToLower() == "medium" || value.ToLower() == "large") ? value.ToLower() : "medium";
                 UpdateSettings();
             }
         }

@@ -59,7 +59,7 @@ namespace RalraDor.Metaverse.CommonLibrary
             _BPhysicsWorld = bPhysicsWorld;
             _prefabFactoryCache = new PrefabFactoryCache();
 
-            _prefabFactory = new PrefabFactoryXML(InstanciateFromPrefab, bPhysicsWorld, _prefabFactoryCache);
+            _prefabFactory = prefabFactoryInstance ?? new PrefabFactoryXML(InstanciateFromPrefab, bPhysicsWorld, _prefabFactoryCache);
         }
 
         public void PausePhysics()

@@ -1673,6 +1673,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
             {
                 if (((System.Net.HttpWebResponse)response).StatusCode != System.Net.HttpStatusCode.OK)
                 {
+                    response.Close();
                     throw new Exception(string.Format("LiveEditorUI: Error downloading a dependency '{0}' : {1}", absoluteUrl, ((System.Net.HttpWebResponse)response).StatusDescription));
                 }
             }
@@ -1710,6 +1711,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
             {
                 if (((System.Net.HttpWebResponse)response).StatusCode != System.Net.HttpStatusCode.OK)
                 {
+                    response.Close();
                     throw new Exception(string.Format("LiveEditorUI: Error downloading a dependency '{0}' : {1}", absoluteUrl, ((System.Net.HttpWebResponse)response).StatusDescription));
                 }
             }

@@ -6,10 +6,10 @@ public class DateConverter
 {
     public static DateTime UtcTimeStampStringToUTCDate(string utcTimeStampAsString)
     {
-        Int64 model = Int64.Parse(utcTimeStampAsString);
+        Int64 unixTimestamp = Int64.Parse(utcTimeStampAsString);
 
         DateTime dtDateTime = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Utc);
-        dtDateTime = dtDateTime.AddSeconds(model);
+        dtDateTime = dtDateTime.AddSeconds(unixTimestamp);
         return dtDateTime;
     }
 

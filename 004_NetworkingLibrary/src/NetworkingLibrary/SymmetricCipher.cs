@@ -72,7 +72,7 @@ public class SymmetricCipher
 
     public void UpdateVector(string? newVector)
     {
-        Vector = (string)newVector;
+        Vector = newVector;
         _encryptorTransform = _rijndaelManagedInstance.CreateEncryptor(_key, _vector);
         _decryptorTransform = _rijndaelManagedInstance.CreateDecryptor(_key, _vector);
     }
@@ -112,19 +112,19 @@ public class SymmetricCipher
 
     public byte[] Decrypt(byte[] EncryptedValue)
     {
-        MemoryStream memStreamm = new MemoryStream();
-        CryptoStream cryptoStream = new CryptoStream(memStreamm, _decryptorTransform, CryptoStreamMode.Write);
+        MemoryStream memoryStream = new MemoryStream();
+        CryptoStream cryptoStream = new CryptoStream(memoryStream, _decryptorTransform, CryptoStreamMode.Write);
         try
         {
             cryptoStream.Write(EncryptedValue, 0, EncryptedValue.Length);
             cryptoStream.FlushFinalBlock();
             
-            memStreamm.Position = 0;
+            memoryStream.Position = 0;
             
-            byte[] plainBytes = new byte[memStreamm.Length];
-            memStreamm.Read(plainBytes, 0, plainBytes.Length);
+            byte[] plainBytes = new byte[memoryStream.Length];
+            memoryStream.Read(plainBytes, 0, plainBytes.Length);
             
-            memStreamm.Close();
+            memoryStream.Close();
             
             return plainBytes;
         }
@@ -132,7 +132,7 @@ public class SymmetricCipher
         finally
         {
             cryptoStream.Close();
-            memStreamm.Close();
+            memoryStream.Close();
         }
     }
 

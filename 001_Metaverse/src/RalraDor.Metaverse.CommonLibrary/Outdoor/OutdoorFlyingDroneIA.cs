@@ -300,10 +300,10 @@ namespace RalraDor.Metaverse.CommonLibrary.Outdoor
                 _fireAudioSourceAlt.Play();
             var bulletGO = _gameContextInstance.InstanciateFromPrefab("Outdoor/LaserBulletRed", _bulletsContainerGO.transform);
             bulletGO.hideFlags = HideFlags.None;
-            var ninjaStarRotation = Quaternion.LookRotation(_canonGO.transform.up);
-            var ninjaStarPosition = _canonGO.transform.position + _canonGO.transform.up * 0.5f;
+            var bulletRotation = Quaternion.LookRotation(_canonGO.transform.up);
+            var bulletPosition = _canonGO.transform.position + _canonGO.transform.up * 0.5f;
             var bulletProjectile = bulletGO.GetComponent<BulletProjectile>();
-            bulletProjectile.Initialize(_gameContextInstance, ninjaStarPosition, ninjaStarRotation);
+            bulletProjectile.Initialize(_gameContextInstance, bulletPosition, bulletRotation);
         }
 
         private void CollisionEventsEnabler_onCollisionEnters(object sender, CollisionEventArgs args)

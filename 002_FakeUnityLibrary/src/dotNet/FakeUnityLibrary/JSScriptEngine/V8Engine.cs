@@ -109,19 +109,19 @@ namespace RalraDor.Metaverse.FakeUnity.JSScriptEngine
                         // Respond with a pong
                         SendMessageToJSSide("system-check", "pong", new List<string> { "from C#" });
 
-                        _writeLogAction.Invoke($"[V8Engine] {"C#: Received a ping from JS, sent back a Pong"}");
+                        _writeLogAction.Invoke("[V8Engine] C#: Received a ping from JS, sent back a Pong");
 
                         // Send a ping to JS to verify that C#->JS messaging works fine too
                         if (!PingToJSSent)
                         {
-                            _writeLogAction.Invoke($"[V8Engine] {"C#: Send a ping to JS"}");
+                            _writeLogAction.Invoke("[V8Engine] C#: Send a ping to JS");
                             SendMessageToJSSide("system-check", "ping", new List<string> { "to JS" });
                             PingToJSSent = true;
                         }
                     }
                     else if (action == "pong" && parameters.Count == 1 && parameters[0] == "from JS")
                     {
-                        _writeLogAction.Invoke($"[V8Engine] {"C#: Received a pong from JS"}");
+                        _writeLogAction.Invoke("[V8Engine] C#: Received a pong from JS");
 
                     }
                 }

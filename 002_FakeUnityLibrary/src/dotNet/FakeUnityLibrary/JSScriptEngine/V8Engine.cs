@@ -164,9 +164,7 @@ namespace RalraDor.Metaverse.FakeUnity.JSScriptEngine
                     jsonWriter.WriteEndArray();
                     jsonWriter.WriteEndObject();
 
-                    string json_string = sw.ToString();
-
-                    MessagesToBeSentOnceJSReady.Enqueue(json_string);
+                    MessagesToBeSentOnceJSReady.Enqueue(sw.ToString());
                 }
             }
         }

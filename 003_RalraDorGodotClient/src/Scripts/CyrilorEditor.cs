@@ -223,20 +223,20 @@ public partial class CyrilorEditor : Node3D
             simulatedPlayersContainerGO.name = "_simulatedPlayersContainer";
             simulatedPlayersContainerGO.transform.parent = _interpreterSceneryGO.transform;
 
-            var jSEngineScreenGO = new GameObject();
+            var jsEngineScreenGO = new GameObject();
             Node3D jsEngineScreen = GetNode<Node3D>("/root/Node3D/SubViewportContainer/SubViewport/MasterSceneryNode/InterpreterSceneryView/JSEngineScreen");
-            jSEngineScreenGO.BuildFromGodotNode3D(jSEngineScreenGO, jsEngineScreen);
+            jsEngineScreenGO.BuildFromGodotNode3D(jsEngineScreenGO, jsEngineScreen);
 
-            jSEngineScreenGO.name = "JSEngineScreen";
-            jSEngineScreenGO.AddComponent<JSEngineScreen>();
-            jSEngineScreenGO.transform.parent = _interpreterSceneryGO.transform;
+            jsEngineScreenGO.name = "JSEngineScreen";
+            jsEngineScreenGO.AddComponent<JSEngineScreen>();
+            jsEngineScreenGO.transform.parent = _interpreterSceneryGO.transform;
 
-            var jSEngineScreenColliderGO = new GameObject();
+            var jsEngineScreenColliderGO = new GameObject();
             Node3D jsEngineScreenCollider = GetNode<Node3D>("/root/Node3D/SubViewportContainer/SubViewport/MasterSceneryNode/InterpreterSceneryView/JSEngineScreen/JSEngineScreenCollider");
-            jSEngineScreenColliderGO.BuildFromGodotNode3D(jSEngineScreenColliderGO, jsEngineScreenCollider);
-            jSEngineScreenColliderGO.name = "JSEngineScreenCollider";
-            jSEngineScreenColliderGO.AddComponent<TouchableCanvasWebViewController>();
-            jSEngineScreenColliderGO.transform.parent = jSEngineScreenGO.transform;
+            jsEngineScreenColliderGO.BuildFromGodotNode3D(jsEngineScreenColliderGO, jsEngineScreenCollider);
+            jsEngineScreenColliderGO.name = "JSEngineScreenCollider";
+            jsEngineScreenColliderGO.AddComponent<TouchableCanvasWebViewController>();
+            jsEngineScreenColliderGO.transform.parent = jsEngineScreenGO.transform;
 
             PhysicsWorld = _interpreterSceneryGO.AddComponent<EngineReactorPhysicsWorld>();
             PhysicsWorld.Initialize(_interpreterSceneryGO);

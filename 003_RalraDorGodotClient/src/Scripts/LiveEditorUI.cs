@@ -868,8 +868,8 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
     #region CommandLine Management
     private void DebugConsoleCommandLineEdit_TextSubmitted(string newText)
     {
-        string textAsAnIstruction = _debugConsoleCommandLineEdit.Text;
-        UIActionTriggered?.Invoke(this, new LiveEditorUIEventArgs("InstructionFromDebugConsole", new List<string> { textAsAnIstruction }));
+        string textAsAnInstruction = _debugConsoleCommandLineEdit.Text;
+        UIActionTriggered?.Invoke(this, new LiveEditorUIEventArgs("InstructionFromDebugConsole", new List<string> { textAsAnInstruction }));
     }
 
     #endregion
@@ -1273,18 +1273,18 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
             {
                 //si l'object est une sphere (photosphere), le centrer tel quel rend la photosphere impossible à visualiser,
                 //on indique donc au viewport s'il s'agit d'une sphere pour qu'il calcule un centrage adapté
-                bool istargetASphere = _selectedGameObject.Node3D.SceneFilePath.ToLower().Contains("/sphere");
-                if (!istargetASphere)
+                bool isTargetASphere = _selectedGameObject.Node3D.SceneFilePath.ToLower().Contains("/sphere");
+                if (!isTargetASphere)
                 {
                     //look up on direct children only
                     if (_selectedGameObject.transform.ChildrenTransforms.Count == 1)
                     {
                         if(_selectedGameObject.transform.ChildrenTransforms[0].Node3D.SceneFilePath.ToLower().Contains("/sphere"))
-                            istargetASphere = true;
+                            isTargetASphere = true;
                     }
                     
                 }
-                _viewportControls.Call("center_view", _selectedGameObject.Node3D, istargetASphere);
+                _viewportControls.Call("center_view", _selectedGameObject.Node3D, isTargetASphere);
             } else
                 _viewportControls.Call("set_view_top");
         }
@@ -1425,18 +1425,18 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
                     else if (!string.IsNullOrEmpty(goInfo.FromTemplate))
                     {
                         //special case for photosphere 'type'
-                        bool istSphere = childObject.Node3D.SceneFilePath.ToLower().Contains("/sphere");
-                        if (!istSphere)
+                        bool isSphere = childObject.Node3D.SceneFilePath.ToLower().Contains("/sphere");
+                        if (!isSphere)
                         {
                             //look up on direct children only
                             if (childObject.transform.ChildrenTransforms.Count == 1)
                             {
                                 if(childObject.transform.ChildrenTransforms[0].Node3D.SceneFilePath.ToLower().Contains("/sphere"))
-                                    istSphere = true;
+                                    isSphere = true;
                             }
 
                         }
-                        if (istSphere)
+                        if (isSphere)
                             writer.WriteValue("photo_360");
                         else
                             writer.WriteValue("assemblage");

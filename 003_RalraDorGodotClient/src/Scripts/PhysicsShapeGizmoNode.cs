@@ -60,7 +60,7 @@ public partial class PhysicsShapeGizmoNode : MeshInstance3D, IPhysicsShapeGizmoN
         Godot.Vector3 topLeftBack = new Godot.Vector3(_center.X - half_width, _center.Y + half_height, _center.Z - half_depth);
         Godot.Vector3 topRightBack = new Godot.Vector3(_center.X + half_width, _center.Y + half_height, _center.Z - half_depth);
         
-        Godot.Vector3 bottomeLeftFront = new Godot.Vector3(_center.X - half_width, _center.Y - half_height, _center.Z + half_depth);
+        Godot.Vector3 bottomLeftFront = new Godot.Vector3(_center.X - half_width, _center.Y - half_height, _center.Z + half_depth);
         Godot.Vector3 bottomRightFront = new Godot.Vector3(_center.X + half_width, _center.Y - half_height, _center.Z + half_depth);
         Godot.Vector3 bottomLeftBack = new Godot.Vector3(_center.X - half_width, _center.Y - half_height, _center.Z - half_depth);
         Godot.Vector3 bottomRightBack = new Godot.Vector3(_center.X + half_width, _center.Y - half_height, _center.Z - half_depth);
@@ -70,12 +70,12 @@ public partial class PhysicsShapeGizmoNode : MeshInstance3D, IPhysicsShapeGizmoN
         DrawLine(topRightBack, topRightFront, _color);
         DrawLine(topRightFront, topLeftFront, _color);
 
-        DrawLine(bottomeLeftFront, bottomLeftBack, _color);
+        DrawLine(bottomLeftFront, bottomLeftBack, _color);
         DrawLine(bottomLeftBack, bottomRightBack, _color);
         DrawLine(bottomRightBack, bottomRightFront, _color);
-        DrawLine(bottomRightFront, bottomeLeftFront, _color);
+        DrawLine(bottomRightFront, bottomLeftFront, _color);
 
-        DrawLine(topLeftFront, bottomeLeftFront, _color);
+        DrawLine(topLeftFront, bottomLeftFront, _color);
         DrawLine(topRightFront, bottomRightFront, _color);
         DrawLine(topRightBack, bottomRightBack, _color);
         DrawLine(topLeftBack, bottomLeftBack, _color);

@@ -212,14 +212,14 @@ public partial class CyrilorEditor : Node3D
             _dynamicObjectsContainerGO.transform.parent = _interpreterSceneryGO.transform;
 
             var remotePlayersContainerGO = new GameObject();
-            Node3D _remotePlayersContainer = GetNode<Node3D>("/root/Node3D/SubViewportContainer/SubViewport/MasterSceneryNode/InterpreterSceneryView/_remotePlayersContainer");
-            remotePlayersContainerGO.BuildFromGodotNode3D(remotePlayersContainerGO, _remotePlayersContainer);
+            Node3D remotePlayersContainer = GetNode<Node3D>("/root/Node3D/SubViewportContainer/SubViewport/MasterSceneryNode/InterpreterSceneryView/_remotePlayersContainer");
+            remotePlayersContainerGO.BuildFromGodotNode3D(remotePlayersContainerGO, remotePlayersContainer);
             remotePlayersContainerGO.name = "_remotePlayersContainer";
             remotePlayersContainerGO.transform.parent = _interpreterSceneryGO.transform;
 
             var simulatedPlayersContainerGO = new GameObject();
-            Node3D _simulatedPlayersContainer = GetNode<Node3D>("/root/Node3D/SubViewportContainer/SubViewport/MasterSceneryNode/InterpreterSceneryView/_simulatedPlayersContainer");
-            simulatedPlayersContainerGO.BuildFromGodotNode3D(simulatedPlayersContainerGO, _simulatedPlayersContainer);
+            Node3D simulatedPlayersContainer = GetNode<Node3D>("/root/Node3D/SubViewportContainer/SubViewport/MasterSceneryNode/InterpreterSceneryView/_simulatedPlayersContainer");
+            simulatedPlayersContainerGO.BuildFromGodotNode3D(simulatedPlayersContainerGO, simulatedPlayersContainer);
             simulatedPlayersContainerGO.name = "_simulatedPlayersContainer";
             simulatedPlayersContainerGO.transform.parent = _interpreterSceneryGO.transform;
 

@@ -1530,11 +1530,11 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
                 _cache.AddTransientTemplate(newTpl, assemblageText, url);
             }
 
-            List<string>_templatesIdsDependencies = new List<string>();
-            List<string> _prefabsUrlDependencies = new List<string>();
-            string _assemblageCachedResXmlText = string.Empty;
-            string _assemblageAbsoluteUrl = string.Empty;
-            Dictionary<string, string> _nodesTemplatesIds = new Dictionary<string, string>();
+            List<string>templatesIdsDependencies = new List<string>();
+            List<string> prefabsUrlDependencies = new List<string>();
+            string assemblageCachedResXmlText = string.Empty;
+            string assemblageAbsoluteUrl = string.Empty;
+            Dictionary<string, string> nodesTemplatesIds = new Dictionary<string, string>();
 
             using (MemoryStream stream = new MemoryStream())
             {
@@ -1546,7 +1546,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
                     stream.Position = 0;
                     using (StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8, true))
                     {
-                        _prefabFactoryXML.InstanciateFromXMLStream(GetAbsoluteUrl(url, _selectedFileUrl), reader, targetGo.transform, _templatesIdsDependencies, _prefabsUrlDependencies, _nodesTemplatesIds, out _assemblageCachedResXmlText, out _assemblageAbsoluteUrl, true);
+                        _prefabFactoryXML.InstanciateFromXMLStream(GetAbsoluteUrl(url, _selectedFileUrl), reader, targetGo.transform, templatesIdsDependencies, prefabsUrlDependencies, nodesTemplatesIds, out assemblageCachedResXmlText, out assemblageAbsoluteUrl, true);
                     }
                 }
             }

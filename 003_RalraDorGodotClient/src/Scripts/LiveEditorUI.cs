@@ -525,7 +525,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
         //insert the new game object inside the parent
         newGO.transform.parent = _selectedGameObject.transform;
         //add an 'info' component to the node (to store the url of a template or an imported scene, and the chaos3DTemplateSrc and tag)
-        EditorGameObjectInfo newGoInfo = newGO.AddComponent<EditorGameObjectInfo>();
+        newGO.AddComponent<EditorGameObjectInfo>();
 
         //Sets the templateId property according to the cyrilor xml file (creates the tempalte declaration into the project)
         SetTemplateIdByTemplateSrc(newGO, GetPathToGameObject(newGO), id_objet, url);
@@ -1254,7 +1254,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
             //insert the new game object inside the parent
             newGO.transform.parent = _selectedGameObject.transform;
             //add an 'info' component
-            EditorGameObjectInfo newGoInfo = newGO.AddComponent<EditorGameObjectInfo>();
+            newGO.AddComponent<EditorGameObjectInfo>();
         }
         else if (args.Action == "demande-suppresion-item")
         {
@@ -1594,8 +1594,7 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
 
     private string RelativeFromAbsolute(string absolutePath, string referencePath)
     {
-        string relativePath = PathBuilder.GetRelativeUrlFromAbsoluteWithReference(absolutePath, referencePath);
-        return relativePath;
+        return PathBuilder.GetRelativeUrlFromAbsoluteWithReference(absolutePath, referencePath);
     }
     /// <summary>
     /// Generates a template id from a relative template src, unique among the declared templates
@@ -1736,7 +1735,6 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
 
     private string GetAbsoluteUrl(string url, string sourceUrl)
     {
-        string resolvedPath = PathBuilder.GetAbsoluteUrl(url, sourceUrl);
-        return resolvedPath;
+        return PathBuilder.GetAbsoluteUrl(url, sourceUrl);
     }
 }

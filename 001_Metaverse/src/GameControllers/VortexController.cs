@@ -122,7 +122,7 @@ public class VortexController : MonoBehaviour, IEngineReactorBehaviour
             if (Vector3.Distance(_scaleWhenOpen, transform.localScale) > 0.01)
             {
                 if (_openOrClosingProgress < 1.0)
-                    _openOrClosingProgress += (float)Time.deltaTime * _openSpeedFactor;
+                    _openOrClosingProgress += Time.deltaTime * _openSpeedFactor;
 
                 transform.localScale = Vector3.Lerp(_scaleWhenClosed, _scaleWhenOpen, _openOrClosingProgress);
             }
@@ -137,7 +137,7 @@ public class VortexController : MonoBehaviour, IEngineReactorBehaviour
             if (Vector3.Distance(_scaleWhenClosed, transform.localScale) > 0.01)
             {
                 if (_openOrClosingProgress < 1.0)
-                    _openOrClosingProgress += (float)Time.deltaTime * _closeSpeedFactor;
+                    _openOrClosingProgress += Time.deltaTime * _closeSpeedFactor;
 
                 transform.localScale = Vector3.Lerp(_scaleWhenOpen, _scaleWhenClosed, _openOrClosingProgress);
             }

@@ -21,13 +21,13 @@ public class VortexController : MonoBehaviour, IEngineReactorBehaviour
     public VortexOpenState OpenState { get; private set; }
 
     GameContext _gameContextInstance;
-    int _vortextId;
+    int _vortexId;
     SceneryNetworkController _networkController;
 
-    public void Initialize(GameContext gameContextInstance, int vortextId, SceneryNetworkController networkController)
+    public void Initialize(GameContext gameContextInstance, int vortexId, SceneryNetworkController networkController)
     {
         _gameContextInstance = gameContextInstance;
-        _vortextId = vortextId;
+        _vortexId = vortexId;
         _networkController = networkController;
 
         transform.localScale = _scaleWhenClosed;
@@ -66,7 +66,7 @@ public class VortexController : MonoBehaviour, IEngineReactorBehaviour
 
         if (_isAutonomous)
         {
-            var msgToSend = new InGameMessage("@/Vortex/Open", _vortextId.ToString());
+            var msgToSend = new InGameMessage("@/Vortex/Open", _vortexId.ToString());
             _networkController.SendMessage(msgToSend.RawMessage, requireReliableConnection: false);
         }
     }
@@ -77,7 +77,7 @@ public class VortexController : MonoBehaviour, IEngineReactorBehaviour
 
         if (_isAutonomous)
         {
-            var msgToSend = new InGameMessage("@/Vortex/Close", _vortextId.ToString());
+            var msgToSend = new InGameMessage("@/Vortex/Close", _vortexId.ToString());
             _networkController.SendMessage(msgToSend.RawMessage, requireReliableConnection: false);
         }
     }

@@ -128,15 +128,15 @@ public class OutdoorFlyingDronesMusicControlled : IMessageConsumer
 
   private void CreateDroneFromHigherVortex()
   {
-    var vortextId = _gameContextInstance.RandomGenerator.Next (2, 4);
+    var vortexId = _gameContextInstance.RandomGenerator.Next (2, 4);
 
-    CreateDroneFromVortex(vortextId);
+    CreateDroneFromVortex(vortexId);
   }
 
-  private void CreateDroneFromVortex(int vortextId)
+  private void CreateDroneFromVortex(int vortexId)
   {
-    var enterPosition = _vortexes[vortextId].GetPosition() - _vortexes[vortextId].GetDirectionVector() * 0.5f;
-    var directionVector = _vortexes[vortextId].GetDirectionVector();
+    var enterPosition = _vortexes[vortexId].GetPosition() - _vortexes[vortexId].GetDirectionVector() * 0.5f;
+    var directionVector = _vortexes[vortexId].GetDirectionVector();
 
     var droneId = ++_lastestAttributesDroneId;
 

@@ -31,13 +31,13 @@ public class InterpreterBuilder
 
     private DateTime _beforeLoadDateTime;
 
-    Action<GameObject> _buildContructionCallback = null;
+    Action<GameObject> _buildConstructionCallback = null;
     #endregion
 
     #region Public methods
 
     public InterpreterBuilder(GameContext gameContext,
-        GameObject containterGameObject,
+        GameObject containerGameObject,
         Action<GameObject> reparentPlayersRequired,
         Action unparentPlayersRequired)
     {
@@ -45,7 +45,7 @@ public class InterpreterBuilder
         test = test ?? "";
 
         _gameContextInstance = gameContext;
-        _containerGO = containterGameObject;
+        _containerGO = containerGameObject;
 
         _reparentPlayersRequired = reparentPlayersRequired;
         _unparentPlayersRequired = unparentPlayersRequired;
@@ -67,9 +67,9 @@ public class InterpreterBuilder
 
     public void Build(Action callback)
     {
-        BuildConstruction((GameObject nextContructionGO) =>
+        BuildConstruction((GameObject nextConstructionGO) =>
         {
-            Build_callback(nextContructionGO, callback);
+            Build_callback(nextConstructionGO, callback);
         });
     }
 
@@ -160,7 +160,7 @@ public class InterpreterBuilder
                     _beforeLoadDateTime = DateTime.UtcNow;
 
                     ActivatePrefabFactoryJobsRunner();
-                    _buildContructionCallback = callback;
+                    _buildConstructionCallback = callback;
 
                     prefabFactory.InstanciateFromXMLStream(_constructionFileSourceUrl,
                         reader,
@@ -181,7 +181,7 @@ public class InterpreterBuilder
     public void ActivatePrefabFactoryJobsRunner()
     {
         _prefabFactoryJobsRunnerIsIdle = false;
-        _buildContructionCallback = null;
+        _buildConstructionCallback = null;
     }
 
     public void Update()
@@ -199,8 +199,8 @@ public class InterpreterBuilder
                 double elapsedMilliseconds = (afterLoadDateTimeUtc - _beforeLoadDateTime).TotalMilliseconds;
                 Logger.Debug("CyrilorScene loaded in {0:0.00}s", elapsedMilliseconds / 1000);
 
-                if (_buildContructionCallback != null)
-                    _buildContructionCallback.Invoke(_nextConstructionGO);
+                if (_buildConstructionCallback != null)
+                    _buildConstructionCallback.Invoke(_nextConstructionGO);
             }
         }
     }

@@ -30,7 +30,6 @@ public class OutdoorFlyingDronesMusicControlled : IMessageConsumer
   public OutdoorFlyingDronesMusicControlled(GameContext gameContextInstance, GameObject containerGO, SceneryNetworkController networkController)
   {
     _gameContextInstance = gameContextInstance;
-    _gameContextInstance = gameContextInstance;
     _containerGO = containerGO;
     _dronesContainerGO = _containerGO.transform.Find("_dronesContainer").gameObject;
     _networkController = networkController;

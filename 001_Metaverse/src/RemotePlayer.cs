@@ -49,7 +49,7 @@ public class RemotePlayer : MonoBehaviour, RalraDor.Metaverse.FakeUnity.EngineRe
 
     private void Update()
     {
-        _passiveAvatarMotion.Update(base.Time.deltaTime);
+        _passiveAvatarMotion.Update(Time.deltaTime);
     }
 
     public bool IsStartedAndAwoken { get; set; }

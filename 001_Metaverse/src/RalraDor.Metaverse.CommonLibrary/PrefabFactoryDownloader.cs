@@ -19,7 +19,7 @@ namespace RalraDor.Metaverse.CommonLibrary
 
             public bool IsFinishedOnError { get; set; }
 
-            public PrefabFactoryCache.CachedFileMetaData CachedFileMetaDataMetaData { get; set; }
+            public PrefabFactoryCache.CachedFileMetaData MetaData { get; set; }
 
             public bool NotModified { get; set; }
 
@@ -95,8 +95,8 @@ namespace RalraDor.Metaverse.CommonLibrary
 
         public string SyncLoadResourceFromURL(string absoluteUrl)
         {
-            byte[] array = SyncLoadResourceBytesFromURL(absoluteUrl);
-            return System.Text.Encoding.UTF8.GetString(array);
+            byte[] fileBytes = SyncLoadResourceBytesFromURL(absoluteUrl);
+            return System.Text.Encoding.UTF8.GetString(fileBytes);
         }
 
         public void UpdateAsyncDownloadsStatus()
@@ -107,17 +107,17 @@ namespace RalraDor.Metaverse.CommonLibrary
                 if (firstTask.IsStarted && firstTask.IsFinished)
                 {
                     firstTask.Callback(firstTask.NotModified, firstTask.ResponseBodyBytes, firstTask.ServerLastModified);
-                    int num3 = 0;
-                    bool flag = false;
-                    while (!flag)
+                    int attempts = 0;
+                    bool removed = false;
+                    while (!removed)
                     {
-                        num3++;
-                        flag = _downloadTasks.TryRemove(firstTask.AbsoluteUrl, out _);
-                        if (!flag)
+                        attempts++;
+                        removed = _downloadTasks.TryRemove(firstTask.AbsoluteUrl, out _);
+                        if (!removed)
                         {
                             Thread.Sleep(25);
                         }
-                        if (!flag && num3 == 5)
+                        if (!removed && attempts == 5)
                         {
                             throw new Exception("Cannot remove a finished download task in the download thread");
                         }
@@ -130,11 +130,11 @@ namespace RalraDor.Metaverse.CommonLibrary
         {
             try
             {
-                byte[] array = null;
+                byte[] fileBytes = null;
                 if (_cache.IsDiskFileConsideredTransient(absoluteUrl))
                 {
-                    _cache.TryGetFileFromDiskCache(absoluteUrl, out array);
-                    callback(array);
+                    _cache.TryGetFileFromDiskCache(absoluteUrl, out fileBytes);
+                    callback(fileBytes);
                 }
                 else
                 {
@@ -180,23 +180,23 @@ namespace RalraDor.Metaverse.CommonLibrary
             }
             InThreadDownloadTask inThreadDownloadTask = new InThreadDownloadTask
             {
-                CachedFileMetaDataMetaData = metaData,
+                MetaData = metaData,
                 IsFinished = false,
                 IsStarted = false,
                 Callback = callback,
                 AbsoluteUrl = absoluteUrl
             };
-            int num3 = 0;
-            bool flag2 = false;
-            while (!flag2)
+            int attempts = 0;
+            bool added = false;
+            while (!added)
             {
-                num3++;
-                flag2 = _downloadTasks.TryAdd(absoluteUrl, inThreadDownloadTask);
-                if (!flag2)
+                attempts++;
+                added = _downloadTasks.TryAdd(absoluteUrl, inThreadDownloadTask);
+                if (!added)
                 {
                     Thread.Sleep(25);
                 }
-                if (!flag2 && num3 == 5)
+                if (!added && attempts == 5)
                 {
                     throw new Exception("Cannot insert a download task in the download thread");
                 }
@@ -209,13 +209,13 @@ namespace RalraDor.Metaverse.CommonLibrary
             downloadTask.ResponseBodyBytes = null;
             WebRequest webRequest = WebRequest.Create(downloadTask.AbsoluteUrl);
             webRequest.Credentials = CredentialCache.DefaultCredentials;
-            if (downloadTask.CachedFileMetaDataMetaData != null)
+            if (downloadTask.MetaData != null)
             {
-                DateTime lastModifiedUTCDate = downloadTask.CachedFileMetaDataMetaData.LastModifiedUTCDate;
+                DateTime lastModifiedUTCDate = downloadTask.MetaData.LastModifiedUTCDate;
                 if (downloadTask.AbsoluteUrl.ToLower().StartsWith("http://") || downloadTask.AbsoluteUrl.ToLower().StartsWith("https://"))
                 {
                     HttpWebRequest httpWebRequest = webRequest as HttpWebRequest;
-                    httpWebRequest.IfModifiedSince = downloadTask.CachedFileMetaDataMetaData.LastModifiedUTCDate;
+                    httpWebRequest.IfModifiedSince = downloadTask.MetaData.LastModifiedUTCDate;
                 }
             }
             WebResponse webResponse = null;
@@ -227,26 +227,26 @@ namespace RalraDor.Metaverse.CommonLibrary
             }
             catch (WebException exception)
             {
-                bool flag = false;
+                bool triedFallbackLoadFromCache = false;
                 if (exception.Status == WebExceptionStatus.NameResolutionFailure)
                 {
                     Logger.Error("Cannot resolve the DNS while trying to download {0}, are you connected to the Internet or a local network ? We will try to load the cached version of the file if it exists.", downloadTask.AbsoluteUrl);
-                    flag = true;
+                    triedFallbackLoadFromCache = true;
                     downloadTask.NotModified = true;
                 }
                 else if (exception.Status == WebExceptionStatus.Timeout)
                 {
                     Logger.Error("Timeout while downloading {0}, are you connected to the Internet or a local network ? We will try to load the cached version of the file if it exists.", downloadTask.AbsoluteUrl);
-                    flag = true;
+                    triedFallbackLoadFromCache = true;
                     downloadTask.NotModified = true;
                 }
                 else if (exception.Status == WebExceptionStatus.ConnectFailure)
                 {
                     Logger.Error("Conneciton failure while downloading {0}, are you connected to the Internet or a local network ? We will try to load the cached version of the file if it exists.", downloadTask.AbsoluteUrl);
-                    flag = true;
+                    triedFallbackLoadFromCache = true;
                     downloadTask.NotModified = true;
                 }
-                if (!flag)
+                if (!triedFallbackLoadFromCache)
                 {
                     if (downloadTask.AbsoluteUrl.ToLower().StartsWith("http://") || downloadTask.AbsoluteUrl.ToLower().StartsWith("https://"))
                     {
@@ -301,11 +301,11 @@ namespace RalraDor.Metaverse.CommonLibrary
         {
             try
             {
-                byte[] array = null;
+                byte[] fileBytes = null;
                 if (_cache.IsDiskFileConsideredTransient(absoluteUrl))
                 {
-                    _cache.TryGetFileFromDiskCache(absoluteUrl, out array);
-                    return array;
+                    _cache.TryGetFileFromDiskCache(absoluteUrl, out fileBytes);
+                    return fileBytes;
                 }
                 PrefabFactoryCache.CachedFileMetaData metaData = null;
                 _cache.TryGetFileMetadataFromDiskCache(absoluteUrl, out metaData);
@@ -366,7 +366,7 @@ namespace RalraDor.Metaverse.CommonLibrary
                 {
                     if (fileNotModified)
                     {
-                        _cache.TryGetFileFromDiskCache(absoluteUrl, out array);
+                        _cache.TryGetFileFromDiskCache(absoluteUrl, out fileBytes);
                     }
                     else
                     {
@@ -384,18 +384,18 @@ namespace RalraDor.Metaverse.CommonLibrary
                     {
                         System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
                         stream.CopyTo(memoryStream, 1048576);
-                        array = memoryStream.ToArray();
+                        fileBytes = memoryStream.ToArray();
                     }
-                    _cache.AddOrReplaceFileInDiskCache(absoluteUrl, array, fileLastModifiedOnServer);
+                    _cache.AddOrReplaceFileInDiskCache(absoluteUrl, fileBytes, fileLastModifiedOnServer);
                     webResponse.Close();
                 }
-                return array;
+                return fileBytes;
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                string text = string.Format("An exception was triggered while trying to download the file '{0}'... {1}\n{2}", absoluteUrl, ex2.Message, ex2.StackTrace);
-                Console.WriteLine(text);
-                throw new Exception(string.Format("An exception was triggered while trying to download the file '{0}'", absoluteUrl), ex2);
+                string message = string.Format("An exception was triggered while trying to download the file '{0}'... {1}\n{2}", absoluteUrl, ex.Message, ex.StackTrace);
+                Console.WriteLine(message);
+                throw new Exception(string.Format("An exception was triggered while trying to download the file '{0}'", absoluteUrl), ex);
             }
         }
     }

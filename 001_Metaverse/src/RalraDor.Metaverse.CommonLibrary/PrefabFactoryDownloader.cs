@@ -211,7 +211,6 @@ namespace RalraDor.Metaverse.CommonLibrary
             webRequest.Credentials = CredentialCache.DefaultCredentials;
             if (downloadTask.MetaData != null)
             {
-                DateTime lastModifiedUTCDate = downloadTask.MetaData.LastModifiedUTCDate;
                 if (downloadTask.AbsoluteUrl.ToLower().StartsWith("http://") || downloadTask.AbsoluteUrl.ToLower().StartsWith("https://"))
                 {
                     HttpWebRequest httpWebRequest = webRequest as HttpWebRequest;
@@ -313,7 +312,6 @@ namespace RalraDor.Metaverse.CommonLibrary
                 webRequest.Credentials = CredentialCache.DefaultCredentials;
                 if (metaData != null)
                 {
-                    DateTime lastModifiedUTCDate = metaData.LastModifiedUTCDate;
                     if (absoluteUrl.ToLower().StartsWith("http://") || absoluteUrl.ToLower().StartsWith("https://"))
                     {
                         HttpWebRequest httpWebRequest = webRequest as HttpWebRequest;

@@ -155,7 +155,7 @@ namespace RalraDor.Metaverse.CommonLibrary
             return false;
         }
 
-        public void AddTransiantTexture2D(string absoluteUrl, Texture2D texture)
+        public void AddTransientTexture2D(string absoluteUrl, Texture2D texture)
         {
             _transientTexturesCache[absoluteUrl] = texture;
         }

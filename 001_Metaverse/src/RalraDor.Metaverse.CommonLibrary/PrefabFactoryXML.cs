@@ -101,7 +101,7 @@ namespace RalraDor.Metaverse.CommonLibrary
             {
                 Texture2D loadedTexture = new Texture2D(2, 2);
                 if (bytes != null && loadedTexture.LoadImage(bytes))
-                    cache.AddTransiantTexture2D(absoluteUrl, loadedTexture);
+                    cache.AddTransientTexture2D(absoluteUrl, loadedTexture);
                 else
                     loadedTexture = null;
                 callback(loadedTexture);

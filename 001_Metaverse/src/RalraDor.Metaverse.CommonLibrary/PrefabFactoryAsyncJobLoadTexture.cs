@@ -59,8 +59,8 @@ namespace RalraDor.Metaverse.CommonLibrary
         {
             string absoluteUrl = PathBuilder.GetAbsoluteUrl(_textureSource, _sourceUrl);
 
-            bool isAsync = PrefabFactoryXML.GetTextureTryAsync(cache, downloader, absoluteUrl, out RalraDor.Metaverse.FakeUnity.Texture2D texture, GetTexture_callback);
-            if (isAsync)
+            bool isCached = PrefabFactoryXML.GetTextureTryAsync(cache, downloader, absoluteUrl, out RalraDor.Metaverse.FakeUnity.Texture2D texture, GetTexture_callback);
+            if (isCached)
                 GetTexture_callback(texture);
         }
 

@@ -222,17 +222,17 @@ namespace RalraDor.Metaverse.CommonLibrary
             if ( _watchedGO.Count > 0)
             {
                 var sb = new StringBuilder();
-                foreach (KeyValuePair<string, GameObject> kero in _watchedGO)
+                foreach (KeyValuePair<string, GameObject> watched in _watchedGO)
                 {
                     try{
-                        string serializedPosition = SerializeVector3(kero.Value.transform.position);
-                        sb.Append(kero.Key);
+                        string serializedPosition = SerializeVector3(watched.Value.transform.position);
+                        sb.Append(watched.Key);
                         sb.Append("=");
                         sb.Append(serializedPosition);
                         sb.Append("--");
                     }catch(Exception ex)
                     {
-                        RalraDor.Network.CommonLibrary.Logger.Error("The object {0} is no more in the Scene or have a problem, it cannot be watched by JSEngine. Original exception is {1}", kero.Key, ex.Message);
+                        RalraDor.Network.CommonLibrary.Logger.Error("The object {0} is no more in the Scene or have a problem, it cannot be watched by JSEngine. Original exception is {1}", watched.Key, ex.Message);
                     }
                 }
 
@@ -250,11 +250,11 @@ namespace RalraDor.Metaverse.CommonLibrary
                 // we listen for object collisions, that is we detect when a ScenarioWithPhysicBase hits another BRigidBody object
                 // so we catch the events, and we send the current game object identifier as a "collider noise"
                 var sb = new StringBuilder();
-                foreach(var kero in _eventsToDispatch)
+                foreach(var collisionEvent in _eventsToDispatch)
                 {
-                    sb.Append(kero.Item1); // the gameobject path we have chosen to listen
+                    sb.Append(collisionEvent.Item1); // the gameobject path we have chosen to listen
                     sb.Append("=");
-                    sb.Append(kero.Item2.Collider.name); // the rigidbody contacted GameObject name
+                    sb.Append(collisionEvent.Item2.Collider.name); // the rigidbody contacted GameObject name
                     sb.Append("--");
                 }
 

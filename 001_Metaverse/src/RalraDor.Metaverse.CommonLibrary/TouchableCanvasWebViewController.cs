@@ -47,9 +47,9 @@ namespace RalraDor.Metaverse.CommonLibrary
             _scriptEngine.LoadScript(scriptSourceCode);
         }
 
-        public void SendMessageToJSSide(string category, string action, List<string> parameters, string id, string reponseFor)
+        public void SendMessageToJSSide(string category, string action, List<string> parameters, string id, string responseFor)
         {
-            _scriptEngine.SendMessageToJSSide(category, action, parameters, id, reponseFor);
+            _scriptEngine.SendMessageToJSSide(category, action, parameters, id, responseFor);
         }
 
         

@@ -341,7 +341,7 @@ namespace RalraDor.Metaverse.CommonLibrary
             for (int i = 0; i < vertices.Count; i++)
                 vertices[i] = RotatePointAroundPivot(vertices[i], rotationPivotPoint, new Vector3(0.0f, result.Rotation2Degree, 0.0f));
             
-            float rotationZ = float.MaxValue;
+            float leastOtherProjectionDistance = float.MaxValue;
             int referenceVertex2 = -1;
             combinations = new List<int>();
             combinations.Add(farestVertexIndex);
@@ -353,10 +353,10 @@ namespace RalraDor.Metaverse.CommonLibrary
                     continue;
 
                 float projectionDistance = Vector3.Distance(vertices[combination], new Vector3(vertices[combination].x, 0.0f, vertices[combination].z));
-                if (projectionDistance < rotationZ)
+                if (projectionDistance < leastOtherProjectionDistance)
                 {
                     referenceVertex2 = combination;
-                    rotationZ = projectionDistance;
+                    leastOtherProjectionDistance = projectionDistance;
                 }
             }
 

@@ -28,10 +28,10 @@ namespace RalraDor.Metaverse.CommonLibrary{
         private bool _companionScreenLandingPageInjected = false;
 
         // initialize the Game for a standalone gameboard when the GameEngine is not Unity
-        public void Initialize(GameContext gameContextInstance, LocalPlayerController localPlayerController, GameObject outdoorSceneryGO)
+        public void Initialize(GameContext gameContextInstance, LocalPlayerController localPlayerController, GameObject sceneryGO)
         {
             _gameContextInstance = gameContextInstance;
-            _sceneryGO = outdoorSceneryGO;
+            _sceneryGO = sceneryGO;
 
             // setup messagerouter and all things bound
             MessagesRouter = new MessagesRouter();

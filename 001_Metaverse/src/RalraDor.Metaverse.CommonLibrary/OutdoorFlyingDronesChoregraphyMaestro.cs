@@ -31,7 +31,6 @@ namespace RalraDor.Metaverse.CommonLibrary
         public OutdoorFlyingDronesChoregraphyMaestro(GameContext gameContextInstance, GameObject containerGO, SceneryNetworkController networkController)
         {
             _gameContextInstance = gameContextInstance;
-            _gameContextInstance = gameContextInstance;
             _containerGO = containerGO;
             _dronesContainerGO = _containerGO.transform.Find("_dronesContainer").gameObject;
             _networkController = networkController;

@@ -29,7 +29,7 @@ public class OutdoorScenery : MonoBehaviour, IEngineReactorBehaviour
     }
 
 
-    int warningAntiSpoofCounter = 50;
+    int warningAntiSpamCounter = 50;
 
     private void Awake()
     {
@@ -114,11 +114,11 @@ public class OutdoorScenery : MonoBehaviour, IEngineReactorBehaviour
     {
         if (_isInitialized == false)
         {
-            warningAntiSpoofCounter--;
-            if (warningAntiSpoofCounter < 0)
+            warningAntiSpamCounter--;
+            if (warningAntiSpamCounter < 0)
             {
                 Logger.Warning("Skip Update method because OutdoorScenery is not Initialized");
-                warningAntiSpoofCounter = 50;
+                warningAntiSpamCounter = 50;
             }
             return;
         }

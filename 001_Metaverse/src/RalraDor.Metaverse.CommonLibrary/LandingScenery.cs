@@ -27,7 +27,7 @@ namespace RalraDor.Metaverse.CommonLibrary
         private bool _previewInScenePreviousValue = false;
         private bool _isInitialized = false;
 
-        int warningAntiSpoofCounter = 50;
+        int warningAntiSpamCounter = 50;
 
         void Start()
         {
@@ -112,11 +112,11 @@ namespace RalraDor.Metaverse.CommonLibrary
         {
             if (!_isInitialized)
             {
-                warningAntiSpoofCounter--;
-                if (warningAntiSpoofCounter < 0)
+                warningAntiSpamCounter--;
+                if (warningAntiSpamCounter < 0)
                 {
                     Logger.Warning("Skip Update method because LandingScenery is not Initialized");
-                    warningAntiSpoofCounter = 50;
+                    warningAntiSpamCounter = 50;
                 }
                 return;
             }

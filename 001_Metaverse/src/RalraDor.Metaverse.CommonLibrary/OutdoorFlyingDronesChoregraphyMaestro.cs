@@ -25,7 +25,7 @@ namespace RalraDor.Metaverse.CommonLibrary
         private bool _isWaitingForDronesToLeave = false;
         private float _delayBetweenNewDroneCreation = 0.6f;
         private float _networkUpdateIntervalInSeconds = 0.25f;
-        private float _msCountDownBeforeSendToNetwork = 0.25f;
+        private float _countDownBeforeSendToNetwork = 0.25f;
         #endregion
         #region Constructor
         public OutdoorFlyingDronesChoregraphyMaestro(GameContext gameContextInstance, GameObject containerGO, SceneryNetworkController networkController)
@@ -136,10 +136,10 @@ namespace RalraDor.Metaverse.CommonLibrary
             if (!_isInitialized)
                 return;
 
-            _msCountDownBeforeSendToNetwork -= deltaTime;
-            if (_msCountDownBeforeSendToNetwork < 0.0f)
+            _countDownBeforeSendToNetwork -= deltaTime;
+            if (_countDownBeforeSendToNetwork < 0.0f)
             {
-                _msCountDownBeforeSendToNetwork = _networkUpdateIntervalInSeconds;
+                _countDownBeforeSendToNetwork = _networkUpdateIntervalInSeconds;
                 
                 string payloadContent = "";
                 foreach( OutdoorFlyingDroneIA drone in _flyingDrones.Values )

@@ -29,7 +29,7 @@ namespace RalraDor.Metaverse.CommonLibrary
         private bool _isWaitingForDronesToLeave = false;
         private float _delayBetweenNewDroneCreation = 8.5f;
         private float _networkUpdateIntervalInSeconds = 0.25f;
-        private float _msCountDownBeforeSendToNetwork = 0.25f;
+        private float _countDownBeforeSendToNetwork = 0.25f;
 
         #region Constructor
         public OutdoorFlyingDronesController(GameContext gameContextInstance, GameObject containerGO, SceneryNetworkController networkController)
@@ -122,10 +122,10 @@ namespace RalraDor.Metaverse.CommonLibrary
             if (!_isInitialized)
                 return;
 
-            _msCountDownBeforeSendToNetwork -= deltaTime;
-            if (_msCountDownBeforeSendToNetwork < 0.0f)
+            _countDownBeforeSendToNetwork -= deltaTime;
+            if (_countDownBeforeSendToNetwork < 0.0f)
             {
-                _msCountDownBeforeSendToNetwork = _networkUpdateIntervalInSeconds;
+                _countDownBeforeSendToNetwork = _networkUpdateIntervalInSeconds;
                 
                 string payloadContent = "";
                 foreach( OutdoorFlyingDroneIA drone in _flyingDrones.Values )

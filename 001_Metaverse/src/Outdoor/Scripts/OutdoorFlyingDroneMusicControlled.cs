@@ -23,7 +23,7 @@ public class OutdoorFlyingDronesMusicControlled : IMessageConsumer
 
   // Network related logic
   private float _networkUpdateIntervalInSeconds = 0.25f;
-  private float _msCountDownBeforeSendToNetwork = 0.25f;
+  private float _countDownBeforeSendToNetwork = 0.25f;
   private int _lastestAttributesDroneId = 0;
   private TheatreScreen _theatreScreen = null;
 
@@ -174,11 +174,11 @@ public class OutdoorFlyingDronesMusicControlled : IMessageConsumer
   {
     if (!_isInitialized) return;
 
-    _msCountDownBeforeSendToNetwork -= deltaTime;
+    _countDownBeforeSendToNetwork -= deltaTime;
 
-    if (_msCountDownBeforeSendToNetwork < 0f)
+    if (_countDownBeforeSendToNetwork < 0f)
     {
-      _msCountDownBeforeSendToNetwork = _networkUpdateIntervalInSeconds;
+      _countDownBeforeSendToNetwork = _networkUpdateIntervalInSeconds;
 
       if (_networkController.IsConnected)
       {

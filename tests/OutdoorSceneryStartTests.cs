@@ -93,7 +93,7 @@ namespace RalraDor.Tests
         }
 
         [Fact]
-        public void TheFirstLandingClientIsTheSecondsAuthority()
+        public void TheFirstLandingClientIsTheSecondsAuthorityAndAFailedStartCloses()
         {
             var tree = new SceneTree();
             var first = Program.BuildLandingScene("user_profile_a.json");
@@ -112,6 +112,15 @@ namespace RalraDor.Tests
                 first._engineReactor?.Stop();
                 second._engineReactor?.Stop();
             }
+
+            // A start on a missing profile fails before its reactor: the close request still closes it and stops the logger.
+            var failed = Program.BuildLandingScene("nosuch.json");
+            tree.Root.AddChild(failed);
+            Assert.Null(failed._engineReactor);
+            Assert.Null(Record.Exception(() => failed._Notification((int)Node.NotificationWmCloseRequest)));
+            object logger = typeof(Logger).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.True(((Thread)logger.GetType().GetField("_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(logger)).Join(10000));
+            Logger.EnsureBackgroundThreadIsRunning();
         }
     }
 }

@@ -118,8 +118,8 @@ public partial class OutdoorSceneryStart : Node3D
     internal static void Close(EngineReactor engineReactor, GameContext gameContextInstance)
     {
         Logger.Info("Application is closing");
-        engineReactor.Stop();
-        gameContextInstance.NetworkClient?.Dispose();
+        engineReactor?.Stop();
+        gameContextInstance?.NetworkClient?.Dispose();
         Logger.FlushAndStop();
     }
 }

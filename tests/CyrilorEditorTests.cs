@@ -211,7 +211,7 @@ namespace RalraDor.Tests
         }
 
         [V8Fact]
-        public void GroupsAreAddedTemplatesImportedUnderTheSelectionAndTheSelectionRemovedOrCentred()
+        public void GroupsAreAddedTemplatesImportedUnderTheSelectionAndTheSelectionRemovedWithItsBodyOrCentred()
         {
             using Editor editor = new Editor();
             editor.Open();
@@ -236,6 +236,15 @@ namespace RalraDor.Tests
             editor.Post(Droite, "arbre_scene", "demande-suppresion-item");
             Assert.Contains("arbre_scene/supprime_item [\"Root%2F" + name + "\"]", editor.Output);
             Assert.DoesNotContain(editor.Object("").GetChildren(), child => child.Name.ToString() == name);
+
+            // a deleted object's body leaves the physics world: the crate falls through where the floor was
+            editor.Select("Root/Floor");
+            editor.Post(Droite, "arbre_scene", "demande-suppresion-item");
+            editor.Post(Bas, "console_hote", "execute_commande", "play");
+            Stopwatch watch = Stopwatch.StartNew();
+            while (editor.Height("Crate") > -1 && watch.Elapsed.TotalSeconds < 60)
+                Thread.Sleep(20);
+            Assert.True(editor.Height("Crate") < -1);
         }
 
         [V8Fact]

@@ -1262,8 +1262,10 @@ public partial class LiveEditorUI : Node, ILiveEditorUI
             _cyrilorSceneXmlFile.DeleteNode(selectedGameObjectPath, null);
             _panneauDroiteWebView.SupprimeItem(selectedGameObjectPath);
 
-            //remove the gameobject
-            _selectedGameObject.transform.parent = null;
+            //remove the gameobject, without the gizmo, and its components (its rigidbody leaves the physics world)
+            if (_gizmo3D.GetParent() != null)
+                _gizmo3D.GetParent().RemoveChild(_gizmo3D);
+            new GameContext(false).DestroyGameObject(_selectedGameObject);
             _selectedGameObject = null;
 
         } else if(args.Action == "demande-centrer-vue-item")

@@ -38,7 +38,7 @@ namespace RalraDor.Tests
         }
 
         [Fact]
-        public void TheSecondClientsWallClockFollowsTheAuthoritysCountdown()
+        public void TheSecondClientsWallClockFollowsTheAuthoritysCountdownAndAFailedStartWaits()
         {
             var tree = new SceneTree();
             var first = Program.BuildOutdoorScene("user_profile_a.json");
@@ -78,6 +78,12 @@ namespace RalraDor.Tests
                 first._engineReactor?.Stop();
                 second._engineReactor?.Stop();
             }
+
+            // A start on a missing profile fails before its scenery: its frames then pass without an exception.
+            var failed = Program.BuildOutdoorScene("nosuch.json");
+            tree.Root.AddChild(failed);
+            Assert.Null(failed.OutdoorScenery);
+            Assert.Null(Record.Exception(() => failed._Process(0.04)));
         }
 
         [Fact]

@@ -95,7 +95,10 @@ public partial class OutdoorSceneryStart : Node3D
     public override void _Process(double delta)
     {
         // The vortexes, the airlock and the wall clock read their audio sources and text in their awake: the scenery
-        // is initialized once the reactor's first frame has awoken them (and the scenery with them).
+        // is initialized once the reactor's first frame has awoken them (and the scenery with them). A start that
+        // failed before the scenery (its error logged once) waits for quit.
+        if (OutdoorScenery == null)
+            return;
         if (OutdoorScenery.GameController == null && OutdoorScenery.IsStartedAndAwoken)
         {
             OutdoorScenery.InitializeAll(_gameContextInstance, _localPlayerController, _outdoorSceneryGO);
